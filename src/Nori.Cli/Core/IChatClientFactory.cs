@@ -1,0 +1,8 @@
+using Microsoft.Extensions.AI;
+
+namespace Calsatix.Nori.Cli.Core;
+
+public interface IChatClientFactory
+{
+    IChatClient CreateClient(ModelConfig type, string workingDirectory);
+}

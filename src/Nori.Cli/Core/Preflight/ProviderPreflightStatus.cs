@@ -1,0 +1,8 @@
+namespace Calsatix.Nori.Cli.Core.Preflight;
+
+public enum ProviderPreflightStatus
+{
+    Ok,
+    Failed,
+    Unknown,
+}

@@ -1,0 +1,9 @@
+namespace Calsatix.Nori.Cli.Core.Sandbox;
+
+internal enum HookListingKind
+{
+    Verified,
+    Unreadable,
+    NoriHookMissing,
+    ForeignHooks,
+}

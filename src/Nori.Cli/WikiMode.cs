@@ -1,0 +1,7 @@
+namespace Calsatix.Nori.Cli;
+
+public enum WikiMode
+{
+    Required,
+    None,
+}

@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using Calsatix.Nori.Cli.Core.Cli;
+using Calsatix.Nori.Cli.Providers.Gemini;
 using Google.GenAI;
 using Google.GenAI.Types;
 using GoogleContent = Google.GenAI.Types.Content;

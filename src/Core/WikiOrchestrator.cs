@@ -1,7 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Calsatix.Nori.Cli.Core.Agents;
-using Calsatix.Nori.Cli.Core.Auth;
-using Calsatix.Nori.Cli.Core.Repository;
 using Calsatix.Nori.Cli.Generated;
 using Calsatix.Nori.Cli.Models;
 using Microsoft.Extensions.Logging;

@@ -33,7 +33,7 @@ public class PdfPigTextExtractor : IDocumentTextExtractor
         return Task.FromResult(new DocumentExtractResult(
             Text:          text,
             PageCount:     pageCount,
-            HasContent:    !string.IsNullOrWhiteSpace(text),
-            ExtractionMethod: "pdf"));
+            HasExtractableText: !string.IsNullOrWhiteSpace(text),
+            SourceType:    "pdf"));
     }
 }

@@ -24,7 +24,7 @@ public static class ManifestReconciler
 	/// rather than a position the run has not reached or a gate outcome.
 	/// </summary>
 	private static bool IsAssessed(AnalysisControlStatus s)
-		=> s is AnalysisControlStatus.Pass or AnalysisControlStatus.Fail
+		=> s is AnalysisControlStatus.Completed or AnalysisControlStatus.Failed
 			or AnalysisControlStatus.ScopeDisputed;
 
 	/// <summary>The finding-level gate a recorded status carries, if any.</summary>
@@ -36,7 +36,7 @@ public static class ManifestReconciler
 	};
 
 	private static bool IsTerminal(AnalysisControlStatus s)
-		=> s is not (AnalysisControlStatus.Pending or AnalysisControlStatus.InProgress);
+		=> s is not (AnalysisControlStatus.Pending or AnalysisControlStatus.Executing);
 
 	/// <param name="findings">
 	/// Every control's findings file; its control id says which control it
@@ -60,7 +60,7 @@ public static class ManifestReconciler
 		var index = ControlIndex.Build(runState);
 		// A run still stopped at a checkpoint is not finished; controls it has
 		// not reached are expected to be unfinished and are not reported.
-		var finished = runState.Status != RunRunStatus.Paused;
+		var finished = runState.Status != AnalysisRunStatus.InProgress;
 
 		foreach (var id in index.CollidingIds)
 		{
@@ -249,7 +249,7 @@ public static class ManifestReconciler
 			// treated as an incomplete evaluation; anything else has no
 			// recorded reason to agree with.
 			if (host.Status != AnalysisControlStatus.Error
-				|| host.UnassessedReason == RunUnassessedReason.None) return;
+				|| host.UnassessedReason == ControlUnassessedReason.None) return;
 			recordedReason = ControlGateReason.EvaluationIncomplete;
 		}
 		if (ControlOutcomeResolver.GateStatus(file)

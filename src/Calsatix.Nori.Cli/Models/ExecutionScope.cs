@@ -35,7 +35,7 @@ public class RunExecutionScope : ExecutionScope
     /// <summary>
     /// Caller-supplied ordering mode + priority categories. Defaults to document order when not set.
     /// </summary>
-    public ControlOrderingMode ControlOrdering { get; set; } = ControlOrderingMode.DocumentOrder;
+    public ControlOrderingMode ControlOrdering { get; set; } = ControlOrderingMode.PolicyOrder;
 
     /// <summary>
     /// Optional explicit control subset to execute. Empty (default) keeps the normal behaviour.
@@ -46,7 +46,7 @@ public class RunExecutionScope : ExecutionScope
 
     /// <summary>Resolve the active ordering options for this run (defaults to document order when unset).</summary>
     public ControlOrderingOptions ToOrderingOptions()
-        => new(Enum.IsDefined(ControlOrdering) ? ControlOrdering : ControlOrderingMode.DocumentOrder, PriorityCategories ?? new List<string>());
+        => new(Enum.IsDefined(ControlOrdering) ? ControlOrdering : ControlOrderingMode.PolicyOrder, PriorityCategories ?? new List<string>());
 
     public override void Validate()
     {
@@ -156,7 +156,7 @@ public class RegulatoryReportExecutionScope : ExecutionScope
     public string? RunId { get; set; }
 
     /// <summary>Selects the execution type this scope dispatches through.</summary>
-    public RegulatoryReportMode Mode { get; set; } = RegulatoryReportMode.Draft;
+    public RegulatoryReportMode Mode { get; set; } = RegulatoryReportMode.Deterministic;
 
     /// <summary>
     /// Where to write the output. Mirrors SummaryExecutionScope.TargetDirectory.

@@ -1,6 +1,5 @@
 using Calsatix.Nori.Cli.Models;
 using Microsoft.Extensions.AI;
-using Calsatix.Nori.Cli.Core.Json;
 using Serilog;
 
 namespace Calsatix.Nori.Cli.Core.Agents;

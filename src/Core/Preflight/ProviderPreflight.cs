@@ -578,7 +578,7 @@ internal sealed class ProviderPreflightProbes
 {
     internal static ProviderPreflightProbes Real(ModelConfig model, string workingDirectory, ILogger logger)
     {
-        var resolver = new CliVersionResolver(model, workingDirectory, executor: null, processRunner: null, logger: logger);
+        var resolver = new CliVersionResolver(model, workingDirectory, executorConfig: null, fileWriter: null!, logger: logger);
 
         return new ProviderPreflightProbes
         {

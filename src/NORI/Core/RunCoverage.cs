@@ -250,7 +250,7 @@ public sealed class RunCoverage
             : findings.Count;
 
         var integrityHoldCount = findings.Count(f =>
-            f.IntegrityHold is { Reason: ManifestIntegrityReason.ManifestMismatch }
+            f.IntegrityHold is { Reason: HoldReason.Discrepancy }
             && ControlOutcomeResolver.Resolve(f) == ControlOutcome.NotAssessed);
 
         var missingEvidence = findings.Count(f =>
@@ -326,9 +326,9 @@ public sealed class RunCoverage
             : runState.Controls.Values.Select(c => c.Status).ToList();
 
         var evaluated = statuses.Count(s =>
-            s is AnalysisControlStatus.Passed or AnalysisControlStatus.Failed);
+            s is AnalysisControlStatus.Completed or AnalysisControlStatus.Failed);
         var gated = statuses.Count(s =>
-            s is AnalysisControlStatus.Skipped or AnalysisControlStatus.NotApplicable);
+            s is AnalysisControlStatus.InsufficientEvidence or AnalysisControlStatus.NotApplicable);
         var scopeHeld = statuses.Count(s => s == AnalysisControlStatus.ScopeDisputed);
         var assessed = evaluated + gated + scopeHeld;
 
@@ -366,10 +366,9 @@ public sealed class RunCoverage
         // identifying why, not ExecutionError.
         if (ControlOutcomeResolver.IsScopeDisputed(finding))
             return false;
-        return state.UnassessedReason is ControlUnassessedReason.UnsupportedControl
-                                       or ControlUnassessedReason.ControlRunFailed
-                                       or ControlUnassessedReason.ControlRunCrashed
-                                       or ControlUnassessedReason.ControlRunCancelled
-                                       or ControlUnassessedReason.IncompleteControlRunRecovered;
+        return state.UnassessedReason is ControlUnassessedReason.NeverStarted
+                                       or ControlUnassessedReason.ProviderError
+                                       or ControlUnassessedReason.StillRunning
+                                       or ControlUnassessedReason.Cancelled;
     }
 }

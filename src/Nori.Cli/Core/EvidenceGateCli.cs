@@ -75,7 +75,7 @@ public static class EvidenceGateCli
         // INCONSISTENT. Only the hard duties of the target article gate.
         foreach (var req in requirements ?? Array.Empty<ResolvedEvidenceRequirementDto>())
         {
-            if (req.Obligation != EvidenceObligation.Hard)
+            if (req.Obligation != EvidenceObligation.Required)
                 continue;
             var key = req.Key;
             if (string.IsNullOrEmpty(key))

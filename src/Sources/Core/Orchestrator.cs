@@ -183,7 +183,7 @@ public class Orchestrator
                 }
 
                 // Recorded on the run only when the record is actually applied.
-                var scopeSnapshotRecord = eligibility.State != ScopeGivenState.AsDeclared ? null : classificationRead?.Record;
+                var scopeSnapshotRecord = eligibility.State != ScopeGivenAvailability.Eligible ? null : classificationRead?.Record;
                 if (prior is null)
                 {
                     runState.ScopeSnapshot = scopeSnapshotRecord;
@@ -363,7 +363,7 @@ public class Orchestrator
                 {
                     _logger.LogExecutorInfo("No controls need evaluating; every retained result stands.");
                 }
-                else if (_config.Analysis.WikiMode == WikiMode.ControlPropsAndSourceWiki)
+                else if (_config.Analysis.WikiMode == WikiMode.Required)
                 {
                     // 3. Resolve Wiki Dependencies from API and local disk
                     _logger.LogExecutorInfo("Fetching wiki dependencies for target controls...");
@@ -477,7 +477,7 @@ public class Orchestrator
                         providedEvidenceKeys.Count);
                 }
 
-                if (_config.Analysis.WikiMode == WikiMode.ControlPropsAndSourceWiki)
+                if (_config.Analysis.WikiMode == WikiMode.Required)
                 {
                     _logger.LogExecutorProgress(5, "Resolved {TotalControls} controls and wiki dependencies. Starting evaluation...", totalControls);
                 }
@@ -670,7 +670,7 @@ public class Orchestrator
                                                 state.ErrorMessage = "No evaluator produced a result for this control.";
                                             }
                                             state.UnassessedReason = verdict.EvaluationIncomplete
-                                                ? ControlUnassessedReason.UsageFailure
+                                                ? ControlUnassessedReason.ProviderError
                                                 : ControlUnassessedReason.None;
                                             state.Score = verdict.Score;
                                             state.EndedAt = endedAt;
@@ -702,7 +702,7 @@ public class Orchestrator
                                             state.ErrorMessage = LoggerExtensions.DescribeException(ex);
                                             state.UnassessedReason = ex is OperationCanceledException
                                                 ? ControlUnassessedReason.Cancelled
-                                                : ControlUnassessedReason.UsageFailure;
+                                                : ControlUnassessedReason.ProviderError;
                                             state.EndedAt = DateTimeOffset.UtcNow;
                                         }
 
@@ -806,7 +806,7 @@ public class Orchestrator
                             Status = incomplete ? RunStatus.Failed : RunStatus.Completed,
                             StartedAt = summary.Timestamp,
                             CompletedAt = DateTimeOffset.UtcNow,
-                            AnalysisDepth = Enum.TryParse<AnalysisDepth>(_config.Analysis.Depth, true, out var depth) ? depth : AnalysisDepth.Standard,
+                            AnalysisDepth = Enum.TryParse<AnalysisDepth>(_config.Analysis.Depth, true, out var depth) ? depth : AnalysisDepth.Medium,
                             ControlsAnalyzed = controlVerdicts.Count(c => ControlOutcomeResolver.Resolve(c.Verdict.GateOutcome, c.Verdict.FailureCount, disputes: c.Verdict.ScopeDisputeCount > 0) != ControlOutcome.NotAssessed),
                             ControlsPassed = controlVerdicts.Count(c => ControlOutcomeResolver.Resolve(c.Verdict.GateOutcome, c.Verdict.FailureCount, disputes: c.Verdict.ScopeDisputeCount > 0) == ControlOutcome.Pass),
                             ControlsFailed = controlVerdicts.Count(c => ControlOutcomeResolver.Resolve(c.Verdict.GateOutcome, c.Verdict.FailureCount, disputes: c.Verdict.ScopeDisputeCount > 0) == ControlOutcome.Fail),
@@ -1642,7 +1642,7 @@ public class Orchestrator
             taskDef.EvidenceRequirements,
             new HashSet<string>(_config.Project.ApplicabilityTags, StringComparer.Ordinal),
             providedEvidenceKeys);
-        if (gate.Outcome != ControlGateOutcome.Run)
+        if (gate.Outcome != ControlGateOutcome.Evaluate)
         {
             return await ShortCircuitGateAsync(control, runId, analysisModelConfig, gitCommit, gitBranch, gate);
         }

@@ -20,7 +20,7 @@ public static class RunResume
   /// </summary>
   public static bool NeedsEvaluation(AnalysisControlStatus status) =>
       status == AnalysisControlStatus.Pending ||
-      status == AnalysisControlStatus.InProgress ||
+      status == AnalysisControlStatus.Executing ||
       status == AnalysisControlStatus.Error;
 
   /// <summary>

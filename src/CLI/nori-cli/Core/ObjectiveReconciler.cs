@@ -213,7 +213,7 @@ public static class ObjectiveReconciler
     /// confident its rationale.
     /// </summary>
     private static bool CitesOnlyEvidenceThatIsNotThere(ObjectiveAssessmentDto o)
-        => o.Verdict == ObjectiveVerdict.Compliant
+        => o.Verdict == ObjectiveVerdict.Satisfied
            && o.Evidence.Any(e => e.Status == EvidenceClaimStatus.ClaimedButAbsentAtRevision)
            && !o.Evidence.Any(e => e.Status == EvidenceClaimStatus.ClaimedAndPresent);
 

@@ -1,5 +1,6 @@
 using Google.GenAI;
 using Google.GenAI.Types;
+using Calsatix.Nori.Cli.Core;
 
 namespace Calsatix.Nori.Cli.Providers.Gemini;
 

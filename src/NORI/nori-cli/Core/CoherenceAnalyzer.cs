@@ -281,13 +281,13 @@ public static class CoherenceAnalyzer
         return new()
         {
             new CoherenceIssue(
-                kind: "HeadScopeProvenance",
-                summary: $"{controls.Count} control(s) in this current-state report were evaluated under a " +
+                Kind: "HeadScopeProvenance",
+                Summary: $"{controls.Count} control(s) in this current-state report were evaluated under a " +
                          "different classification than the one now recorded for this project, so this " +
                          "document describes a determination its findings were not produced under. Re-run " +
                          "the analysis to bring them into line.",
-                hostValidated: false,
-                controls: controls),
+                HostValidated: false,
+                Controls: controls),
         };
     }
 
@@ -303,18 +303,18 @@ public static class CoherenceAnalyzer
         => discrepancies
             .Select(d =>
             {
-                var kind = d.Kind is ManifestDiscrepancyKind.BondMismatch
-                                  or ManifestDiscrepancyKind.BondIncomplete
+                var kind = d.Kind is ManifestDiscrepancyKind.ScopeFingerprintClaim
+                                  or ManifestDiscrepancyKind.ScopeGivenClaim
                                   or ManifestDiscrepancyKind.SchemaFloor
                     ? "ScopeSnapshotIntegrity"
                     : "ManifestIntegrity";
 
                 return new CoherenceIssue(
-                    kind: kind,
-                    summary: $"`{FindingLocationNormalizer.SanitizeFreeText(d.ControlId)}`: {d.Detail}. The findings " +
+                    Kind: kind,
+                    Summary: $"`{FindingLocationNormalizer.SanitizeFreeText(d.ControlId)}`: {d.Detail}. The findings " +
                              "file does not describe the evaluation this run performed.",
-                    hostValidated: true,
-                    controls: new[] { d.ControlId });
+                    HostValidated: true,
+                    Controls: new[] { d.ControlId });
             })
             .ToList();
 
@@ -336,14 +336,14 @@ public static class CoherenceAnalyzer
             if (agree > 0 && dispute > 0)
             {
                 issues.Add(new CoherenceIssue(
-                    kind: "ScopeSelfContradiction",
-                    summary:
+                    Kind: "ScopeSelfContradiction",
+                    Summary:
                         $"`{FindingLocationNormalizer.SanitizeFreeText(f.ControlId)}` reaches opposite conclusions " +
                         $"about whether this project is within the regulation's scope: {agree} objective(s) " +
                         $"accept the recorded classification while {dispute} dispute it. Both cannot be true " +
                         "of the same project.",
-                    hostValidated: false,
-                    controls: new[] { f.ControlId }));
+                    HostValidated: false,
+                    Controls: new[] { f.ControlId }));
             }
         }
 
@@ -359,17 +359,17 @@ public static class CoherenceAnalyzer
         if (fingerprints.Count > 1)
         {
             issues.Add(new CoherenceIssue(
-                kind: "MixedScopeProvenance",
-                summary:
+                Kind: "MixedScopeProvenance",
+                Summary:
                     $"This report combines controls evaluated under {fingerprints.Count} different scope " +
                     "determinations. Their conclusions are not directly comparable, and controls from " +
                     "different determinations are not checked against each other for contradictions.",
-                hostValidated: false,
-                controls: absent.Select(f => f.ControlId).Distinct(StringComparer.OrdinalIgnoreCase)
+                HostValidated: false,
+                Controls: absent.Select(f => f.ControlId).Distinct(StringComparer.OrdinalIgnoreCase)
                     .OrderBy(c => c, StringComparer.OrdinalIgnoreCase).ToList()));
         }
 
-        // Across controls: controls that share an article stem interpret the same regulatory text,
+        // Across Controls: controls that share an article stem interpret the same regulatory text,
         // so one cannot conclude the regulation reaches the project while another concludes it does
         // not. Scoped to one determination's fingerprint — controls are compared only against ones
         // built on the same scope facts.
@@ -391,14 +391,14 @@ public static class CoherenceAnalyzer
                 .OrderBy(c => c, StringComparer.OrdinalIgnoreCase).ToList();
 
             issues.Add(new CoherenceIssue(
-                kind: "ScopeStemContradiction",
-                summary:
+                Kind: "ScopeStemContradiction",
+                Summary:
                     $"{string.Join(" and ", conflicting.Select(c => $"`{FindingLocationNormalizer.SanitizeFreeText(c)}`"))} " +
                     $"are derived from the same article (`{FindingLocationNormalizer.SanitizeFreeText(byStem.Key)}`) " +
                     "but disagree about whether the regulation reaches this project. One of them is wrong, " +
                     "and the assessment cannot say which.",
-                hostValidated: false,
-                controls: conflicting));
+                HostValidated: false,
+                Controls: conflicting));
         }
 
         var unreported = assessed
@@ -414,8 +414,8 @@ public static class CoherenceAnalyzer
             var all = controls.Count == assessed.Count;
 
             issues.Add(new CoherenceIssue(
-                kind: "ScopeNotReported",
-                summary: all
+                Kind: "ScopeNotReported",
+                Summary: all
                     ? $"No control in this run returned a complete scope determination ({missing} objective(s) " +
                       "across all " + controls.Count + " assessed control(s)). The analysis model does not " +
                       "appear to support the scope contract, so this report cannot show whether its " +
@@ -423,8 +423,8 @@ public static class CoherenceAnalyzer
                     : $"{missing} objective(s) across {controls.Count} control(s) did not return a complete " +
                       "scope determination, so this report cannot confirm those controls agree with the " +
                       "recorded classification.",
-                hostValidated: false,
-                controls: controls));
+                HostValidated: false,
+                Controls: controls));
         }
 
         var ordered = issues.OrderByDescending(i => i.Controls.Count).ToList();
@@ -437,11 +437,11 @@ public static class CoherenceAnalyzer
 
         var capped = ordered.Take(scopeIssueCap - 1).ToList();
         capped.Add(new CoherenceIssue(
-            kind: "ScopeIssuesTruncated",
-            summary: $"{ordered.Count - capped.Count} further scope inconsistency/inconsistencies are not " +
+            Kind: "ScopeIssuesTruncated",
+            Summary: $"{ordered.Count - capped.Count} further scope inconsistency/inconsistencies are not " +
                      "listed here. This integrity section is capped, so it is not a complete inventory of them.",
-            hostValidated: false,
-            controls: Array.Empty<string>()));
+            HostValidated: false,
+            Controls: Array.Empty<string>()));
         return capped;
     }
 
@@ -455,8 +455,8 @@ public static class CoherenceAnalyzer
     {
         var scope = objective.Scope;
         return scope is null
-            || scope.RecordedScopeRelation == RecordedScopeRelation.Unreported
-            || scope.Duty == ApplicabilityDuty.Unreported
+            || scope.RecordedScopeRelation == RecordedScopeRelation.NotStated
+            || scope.Duty == ObjectiveDutyApplicability.NotStated
             || string.IsNullOrWhiteSpace(scope.Basis)
             || !scope.CitationStated;
     }
@@ -503,13 +503,13 @@ public static class CoherenceAnalyzer
                     .ToList();
 
                 issues.Add(new CoherenceIssue(
-                    kind: "AbsentVersusCited",
-                    summary:
+                    Kind: "AbsentVersusCited",
+                    Summary:
                         $"`{FindingLocationNormalizer.SanitizeFreeText(group.Key)}` is reported as a missing artifact " +
                         $"by {absent.Count} finding(s) while {specific.Count} other finding(s) cite specific " +
                         "lines inside it. Both cannot be true.",
-                    hostValidated: resolves,
-                    controls: involved));
+                    HostValidated: resolves,
+                    Controls: involved));
             }
         }
 

@@ -180,7 +180,7 @@ public sealed class GeminiChatClient : IChatClient
         CancellationToken cancellationToken = default)
         => throw new NotSupportedException("Streaming not supported");
 
-    public object? GetService(Type serviceType, object? serviceKey = null) => null;
+    public object? GetService(System.Type serviceType, object? serviceKey = null) => null;
 
     /// <summary>Releases the underlying content generator.</summary>
     public void Dispose() => (_generator as IDisposable)?.Dispose();

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text.Json;
-using Calsatix.Nori.Cli.Core.Services;
 using Calsatix.Nori.Cli.Generated;
 using Calsatix.Nori.Cli.Models;
 using Calsatix.Nori.Cli.Utils;

@@ -1,4 +1,3 @@
-using Calsatix.Nori.Cli.Core.Services;
 using Calsatix.Nori.Cli.Models;
 using Microsoft.Extensions.AI;
 

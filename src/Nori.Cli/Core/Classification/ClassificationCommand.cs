@@ -11,4 +11,5 @@ public enum ConfirmClassificationCode
     OperatorRoleRequired = 14,
     ConfidenceTooLow = 15,
     ScopeExclusionBasisRequired = 16,
+    UnknownExclusionBasis = 17,
 }

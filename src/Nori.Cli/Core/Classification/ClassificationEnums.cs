@@ -1,12 +1,5 @@
 namespace Calsatix.Nori.Cli.Core.Classification;
 
-public enum ClassificationRecordState
-{
-    NotRecorded,
-    Recorded,
-    Unreadable,
-}
-
 [Flags]
 public enum CliOperatorRole
 {
@@ -51,13 +44,4 @@ public enum ScopeGivenAvailability
     NotRecorded,
     Ineligible,
     Unreadable,
-}
-
-public enum ScopeValidity
-{
-    Ok,
-    UnreachableTags,
-    TagsContradictTheRecord,
-    StaleDefinitionVersion,
-    UnknownTags,
 }

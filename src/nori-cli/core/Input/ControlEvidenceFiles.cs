@@ -27,7 +27,7 @@ public static class ControlEvidenceFiles
         foreach (var objective in objectives ?? new List<ObjectiveAssessmentDto>())
             foreach (var item in objective.Evidence)
                 // Only found evidence whose file resolves under the project root counts as reviewed.
-                if (item.Status == EvidenceStatus.Found && IsFileInsideRoot(item.Path, projectRootPath))
+                if (item.Status == EvidenceClaimStatus.ClaimedAndPresent && IsFileInsideRoot(item.Path, projectRootPath))
                     Add(files, normalizer, item.Path);
         return files.ToList();
     }

@@ -42,6 +42,15 @@ internal sealed class StandIn : IDisposable
             port => ["serve", "--port", port.ToString()],
             new Dictionary<string, string> { ["NORI_STANDIN_SCRIPT"] = scriptPath });
 
+    /// <summary>The cloud API replacement, serving the sample catalog and recording telemetry to <paramref name="telemetryPath"/>.</summary>
+    public static Task<StandIn> StartCloudAsync(string telemetryPath)
+        => StartAsync(Path.Combine(StubsDir, "out", "CloudApi", "CloudApi.dll"),
+            port => ["--port", port.ToString(), "--catalog", Path.Combine(StubsDir, "catalog.sample.json"), "--telemetry", telemetryPath],
+            new Dictionary<string, string>());
+
+    /// <summary>The id of the sample catalog's policy.</summary>
+    public const string SamplePolicyId = "74d6d5e3-c7a9-ca54-a7b6-64276b506524";
+
     private static async Task<StandIn> StartAsync(string dll, Func<int, string[]> args, IDictionary<string, string> env)
     {
         var port = FreePort();

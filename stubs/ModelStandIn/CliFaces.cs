@@ -9,11 +9,14 @@
 //   codex exec ... [--json] -        the `codex exec --json` event stream (thread.started,
 //                                    turn.started, item.*, turn.completed) or the bare text
 // Neither runs a tool or writes a file; a write request gets the read-only refusal (for codex: a
-// command_execution item that failed with "Read-only file system").
+// command_execution item that failed with "Read-only file system"). codex, asked to "read the file
+// `<path>`" (nori's read-access check), reads it as its read-only sandbox allows: a command_execution
+// item with the file's text, and its first non-empty line as the answer.
 
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace ModelStandIn;
 
@@ -211,9 +214,14 @@ public static class CliFaces
 
         string? failure = null;
         Reply? reply = null;
+        JsonObject? readItem = null;
         if (Replies.SignedOut)
         {
             failure = "Not logged in. Run 'codex login' to sign in.";
+        }
+        else if (ReadRequest.Match(prompt) is { Success: true } read)
+        {
+            (reply, readItem) = CodexRead(read.Groups["p"].Value);
         }
         else
         {
@@ -237,6 +245,11 @@ public static class CliFaces
         }
 
         var item = 0;
+        if (readItem is not null)
+        {
+            readItem["id"] = $"item_{item++}";
+            Emit(new JsonObject { ["type"] = "item.completed", ["item"] = readItem });
+        }
         if (reply!.RefusedWrite is { } target)
         {
             // The write a read-only sandbox refuses: the command ran and failed on the file system.
@@ -284,6 +297,36 @@ public static class CliFaces
         if (!json)
             Console.WriteLine(reply.Text);
         return 0;
+    }
+
+    private static readonly Regex ReadRequest = new(
+        "\\bread the file [`\"'](?<p>[^`\"'\\r\\n]+)[`\"']", RegexOptions.IgnoreCase, TimeSpan.FromSeconds(2));
+
+    /// <summary>Reads the named file (never writes): the command item that read it and the answer, its first line.</summary>
+    private static (Reply Reply, JsonObject Item) CodexRead(string path)
+    {
+        string output;
+        int exitCode;
+        string answer;
+        try
+        {
+            output = File.ReadAllText(path);
+            exitCode = 0;
+            answer = output.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0) ?? "(the file is empty)";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            output = $"cat: {path}: {ex.Message}\n";
+            exitCode = 1;
+            answer = $"I could not read `{path}`: {ex.Message}";
+        }
+        var item = new JsonObject
+        {
+            ["type"] = "command_execution", ["command"] = $"bash -lc \"cat {ShellQuote(path)}\"",
+            ["aggregated_output"] = output.Length > 4000 ? output[..4000] : output,
+            ["exit_code"] = exitCode, ["status"] = exitCode == 0 ? "completed" : "failed",
+        };
+        return (new Reply(answer, null, "read"), item);
     }
 
     private static string ShellQuote(string path) => "'" + path.Replace("'", "'\\''") + "'";

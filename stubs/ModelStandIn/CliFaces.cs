@@ -294,7 +294,7 @@ public static class CliFaces
     /// Splits arguments into options (with their values, for the names in <paramref name="valueOptions"/>
     /// or the --name=value form) and positional words. A lone "-" is positional.
     /// </summary>
-    private static (Dictionary<string, string?> Options, List<string> Positional) ParseArgs(
+    internal static (Dictionary<string, string?> Options, List<string> Positional) ParseArgs(
         string[] args, HashSet<string> valueOptions)
     {
         var options = new Dictionary<string, string?>();
@@ -323,7 +323,7 @@ public static class CliFaces
         return (options, positional);
     }
 
-    private static string ReadStdin()
+    internal static string ReadStdin()
     {
         using var stdin = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
         return stdin.ReadToEnd();

@@ -4,6 +4,8 @@
 //                         (127.0.0.1 only; see HttpFaces.cs)
 //   claude ... / codex ...  the agent CLIs, as their adapters invoke them (see CliFaces.cs;
 //                         stubs/bin/claude and stubs/bin/codex exec these)
+//   agent ... / copilot ... / agy ...  the Cursor, Copilot and Antigravity CLIs (see
+//                         AgentCliFaces.cs; stubs/bin/agent, copilot and agy exec these)
 // Replies: NORI_STANDIN_SCRIPT names a JSON file, re-read on every request:
 //   [ { "match": "<.NET regex over the prompt>", "reply": "<text, or any JSON value>",
 //       "tool": { "name": "<tool>", "arguments": { ... } } }, ... ]
@@ -34,13 +36,16 @@ public static class Program
             "serve" => HttpFaces.Serve(rest),
             "claude" => CliFaces.Claude(rest),
             "codex" => CliFaces.Codex(rest),
+            "agent" => AgentCliFaces.Agent(rest),
+            "copilot" => AgentCliFaces.Copilot(rest),
+            "agy" => AgentCliFaces.Agy(rest),
             _ => Usage(),
         };
     }
 
     private static int Usage()
     {
-        Console.Error.WriteLine("usage: ModelStandIn serve [--port N] | claude <args> | codex <args>");
+        Console.Error.WriteLine("usage: ModelStandIn serve [--port N] | claude|codex|agent|copilot|agy <args>");
         return 2;
     }
 }

@@ -995,7 +995,7 @@ public class Orchestrator
     /// Captures the policy and its listed controls as the run saw them. Marked
     /// incomplete until the methodology is applied.
     /// </summary>
-    private static PolicySnapshot BuildPolicySnapshot(
+    internal static PolicySnapshot BuildPolicySnapshot(
         PolicyDetailsDto policy,
         ICollection<PolicyControlLightDto> allControls)
     {
@@ -1067,7 +1067,7 @@ public class Orchestrator
     /// <summary>
     /// The fingerprint procedure shared by the snapshot writer and reader.
     /// </summary>
-    private static string SnapshotDigest(string json) =>
+    internal static string SnapshotDigest(string json) =>
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(json))).ToLowerInvariant();
 
     /// <summary>
@@ -2104,7 +2104,7 @@ public class Orchestrator
         return options;
     }
 
-    private const string PolicySnapshotFileName = "policy-snapshot.json";
+    internal const string PolicySnapshotFileName = "policy-snapshot.json";
 
     private static readonly JsonSerializerOptions PolicySnapshotJsonOptions = new()
     {

@@ -231,7 +231,7 @@ Requirements:
   /// If the LLM wrapped the markdown in a `{"type":"..","result":"..."}` block (a common
   /// default behaviour), extract the inner `result` string. Otherwise return content as-is.
   /// </summary>
-  private static string ExtractMarkdownFromJsonEnvelope(string content)
+  internal static string ExtractMarkdownFromJsonEnvelope(string content)
   {
     var trimmed = content.Trim();
     if (!trimmed.StartsWith('{'))

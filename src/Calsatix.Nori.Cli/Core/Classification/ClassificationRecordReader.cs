@@ -78,7 +78,7 @@ public static class ClassificationRecordReader
         JsonNode? root;
         try
         {
-            root = JsonNode.Parse(configJson.ToArray());
+            root = JsonNode.Parse(configJson.ToArray(), new JsonNodeOptions { PropertyNameCaseInsensitive = true });
         }
         catch (JsonException e)
         {

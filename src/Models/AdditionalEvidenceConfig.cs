@@ -27,7 +27,7 @@ public class EvidenceDocument
     public bool TriageOnly { get; set; }
 
     /// <summary>The evidence requirement kinds this document provides.</summary>
-    public List<string>? EvidenceKinds { get; set; }
+    public List<string>? EvidenceKinds { get; set; } = new();
 
     /// <summary>The assessor's notes on the document, handed to its summariser.</summary>
     public string? Notes { get; set; }

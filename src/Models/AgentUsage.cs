@@ -34,8 +34,9 @@ public sealed record AgentUsage(
         TurnsReported || other.TurnsReported);
 
     /// <summary>
-    /// Reads the usage a response carries: the token counts of <see cref="ChatResponse.Usage"/>,
-    /// the rest from the additional properties the CLI and API clients set.
+    /// Reads the usage a response carries: the token counts of <see cref="ChatResponse.Usage"/>
+    /// (the OpenAI client reports its cached input there), the rest from the additional
+    /// properties the CLI and API clients set.
     /// </summary>
     public static AgentUsage FromResponse(ChatResponse response)
     {
@@ -43,7 +44,7 @@ public sealed record AgentUsage(
         return new AgentUsage(
             response.Usage?.InputTokenCount ?? 0,
             response.Usage?.OutputTokenCount ?? 0,
-            ReadLong(props, "cache_read_input_tokens"),
+            ReadLong(props, "cache_read_input_tokens") + (response.Usage?.CachedInputTokenCount ?? 0),
             ReadLong(props, "cache_creation_input_tokens"),
             ReadDouble(props, "cost_usd"),
             (int)ReadLong(props, "num_turns"),

@@ -25,9 +25,12 @@ public static class ControlOutcomeResolver
     public static ControlGateReason? GateReason(ControlFindingsFile file)
         => GateStatus(file) is null ? null : file.GateReason;
 
-    /// <summary>How many of the control's objectives dispute the recorded scope.</summary>
+    /// <summary>
+    /// How many of the control's objectives dispute the recorded scope. Only a file evaluated
+    /// with a recorded scope in force can dispute it, as the run counts it.
+    /// </summary>
     public static int ScopeDisputeCount(ControlFindingsFile file)
-        => ControlFindingsSchema.CarriesObjectiveScope(file)
+        => ControlFindingsSchema.CarriesObjectiveScope(file) && file.ScopeGiven == true
             ? file.Objectives.Count(o => o.Scope?.RecordedScopeRelation == RecordedScopeRelation.Disputes)
             : 0;
 

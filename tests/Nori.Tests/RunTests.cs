@@ -77,7 +77,7 @@ public class RunTests
         using var model = provider == "ollama" ? await StandIn.StartModelAsync(script) : null;
         var dir = Project(cloud.BaseUrl, provider == "ollama"
             ? new JsonObject { ["Provider"] = "ollama", ["Endpoint"] = model!.BaseUrl + "/v1", ["ModelId"] = "stand-in" }
-            : new JsonObject { ["Provider"] = "claude", ["ConnectionType"] = "CLI", ["ModelId"] = "sonnet", ["Claude"] = new JsonObject { ["ValidateWriteClamp"] = false } });
+            : new JsonObject { ["Provider"] = "claude", ["ConnectionType"] = "CLI", ["ModelId"] = "sonnet" });
 
         var result = await Run(dir, "{\"Type\":\"Run\",\"RunId\":\"r1\"}", script);
         Assert.True(result.ExitCode == 0, result.Stdout);

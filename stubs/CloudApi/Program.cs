@@ -6,7 +6,7 @@
 // knowledge all come from the catalog. Binds to 127.0.0.1 only.
 //
 //   dotnet run --project stubs/CloudApi -- --port 5055 --catalog stubs/catalog.sample.json \
-//       --telemetry /tmp/telemetry.jsonl [--api-key KEY]
+//       --telemetry telemetry.jsonl [--api-key KEY]
 //   (or, once built: dotnet stubs/out/CloudApi/CloudApi.dll --port 5055 --catalog ... --telemetry ...)
 //
 // Routes (unknown policy or control id: 404 with an ErrorDto body):

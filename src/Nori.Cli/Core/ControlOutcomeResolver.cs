@@ -8,11 +8,12 @@ namespace Calsatix.Nori.Cli.Core;
 /// </summary>
 public static class ControlOutcomeResolver
 {
-    private static readonly string[] InactiveOverrides = ["FalsePositive", "AcceptedRisk", "Mitigated", "NotApplicable"];
-
-    /// <summary>Whether a finding still counts: the reviewer has not resolved it by an override.</summary>
+    /// <summary>
+    /// Whether a finding still counts: the reviewer has not resolved it by an override. The same
+    /// overrides, compared the same way, as the run's own counts of a reused result.
+    /// </summary>
     public static bool IsActive(FindingItemDto finding)
-        => !InactiveOverrides.Contains(finding.StatusOverride ?? string.Empty, StringComparer.OrdinalIgnoreCase);
+        => finding.StatusOverride is not ("FalsePositive" or "AcceptedRisk" or "Mitigated" or "NotApplicable");
 
     /// <summary>
     /// The gate outcome that kept a control from an assessment (NotApplicable or

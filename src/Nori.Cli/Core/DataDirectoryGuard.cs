@@ -17,9 +17,8 @@ public static class DataDirectoryGuard
         if (string.IsNullOrWhiteSpace(dataDirectory))
             return string.Empty;
 
-        var fullData = Path.GetFullPath(Path.IsPathRooted(dataDirectory)
-            ? dataDirectory
-            : Path.Combine(Environment.CurrentDirectory, dataDirectory));
+        // Relative to the current directory, as LocalFileWriter writes it.
+        var fullData = Path.GetFullPath(dataDirectory);
         var fullProject = string.IsNullOrWhiteSpace(projectPath) ? string.Empty : Path.GetFullPath(projectPath);
         var inside = fullProject.Length > 0
             && fullData.StartsWith(fullProject.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal);

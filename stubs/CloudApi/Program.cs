@@ -20,7 +20,6 @@
 //   GET  /api/policies/{id}/classification       the policy's "classification" (404 when it has none)
 //   POST /api/telemetry/analysis-runs            appends {receivedAt, route, tenantId, body} as one
 //   POST /api/telemetry/wiki-runs                JSON line to the telemetry file; answers 204
-//   GET  /                                       the policy ids the catalog holds (readiness probe)
 //
 // Catalog: { "policies": [ { <PolicyDetailsDto fields>, "controls": [ { <PolicyControlLightDto
 // fields>, "task": { <ControlTaskDto fields> } } ], "wikiTopics": [ <WikiTopicDto> ],
@@ -71,12 +70,6 @@ app.Use(async (context, next) =>
     }
     Console.WriteLine($"{context.Request.Method} {context.Request.Path} -> {context.Response.StatusCode}");
 });
-
-app.MapGet("/", () => Json(new JsonObject
-{
-    ["service"] = "calsatix-cloud-api-stand-in",
-    ["policies"] = new JsonArray(catalog.PolicyIds.Select(id => (JsonNode?)JsonValue.Create(id.ToString("D"))).ToArray()),
-}));
 
 app.MapGet("/api/policies/{id}", (string id) =>
     catalog.TryGetPolicy(id, out var policy) ? Json(Catalog.Details(policy)) : NotFound($"Policy '{id}' does not exist."));

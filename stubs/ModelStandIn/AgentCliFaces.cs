@@ -31,8 +31,6 @@ public static class AgentCliFaces
     public const string AgyVersion = "1.4.2";
     public const string AgyVersionVariable = "NORI_STANDIN_AGY_VERSION";
 
-    private static readonly string[] CopilotDefaultTools = ["bash", "view", "create", "edit", "grep", "glob", "web_fetch"];
-
     // ---- agent (Cursor) ----
 
     private static readonly HashSet<string> AgentValueOptions =
@@ -40,13 +38,13 @@ public static class AgentCliFaces
 
     public static int Agent(string[] args)
     {
-        if (args is ["--version"] or ["-v"])
+        if (args is ["--version"])
         {
             Console.WriteLine(AgentVersion);
             return 0;
         }
 
-        if (args is ["status", ..] or ["whoami", ..])
+        if (args is ["status", ..])
         {
             Console.WriteLine(Replies.SignedOut ? "Not logged in" : "✓ Logged in as standin@example.com");
             return Replies.SignedOut ? 1 : 0;
@@ -101,13 +99,13 @@ public static class AgentCliFaces
 
     private static readonly HashSet<string> CopilotValueOptions =
     [
-        "-p", "--prompt", "--model", "--output-format", "--available-tools", "--excluded-tools", "--deny-tool",
+        "-p", "--prompt", "--model", "--output-format", "--available-tools", "--deny-tool",
         "--allow-tool", "--reasoning-effort", "--effort", "--add-dir", "--log-level", "--stream", "--agent",
     ];
 
     public static int Copilot(string[] args)
     {
-        if (args is ["--version"] or ["-v"] or ["version"])
+        if (args is ["--version"])
         {
             Console.WriteLine($"GitHub Copilot CLI {CopilotVersion}.");
             Console.WriteLine("Run 'copilot update' to check for updates.");
@@ -115,16 +113,13 @@ public static class AgentCliFaces
         }
 
         var (options, positional) = CliFaces.ParseArgs(args, CopilotValueOptions);
-        var json = (options.GetValueOrDefault("--output-format") ?? "text") == "json";
         var prompt = options.GetValueOrDefault("-p") ?? options.GetValueOrDefault("--prompt")
             ?? (positional.Count > 0 ? string.Join(" ", positional) : CliFaces.ReadStdin());
         if (Replies.SignedOut)
             return Fail("Error: No authentication information found. Start 'copilot' and run the '/login' command.");
 
         var model = options.GetValueOrDefault("--model") ?? "claude-sonnet-4.5";
-        var excluded = List(options.GetValueOrDefault("--excluded-tools"));
-        var offered = (options.GetValueOrDefault("--available-tools") is { } available ? List(available) : [.. CopilotDefaultTools])
-            .Where(t => !excluded.Contains(t)).ToList();
+        var offered = List(options.GetValueOrDefault("--available-tools"));
         var denied = List(options.GetValueOrDefault("--deny-tool"));
 
         var events = new List<JsonObject>();
@@ -178,11 +173,6 @@ public static class AgentCliFaces
         });
         Emit("assistant.turn_end", new JsonObject { ["turnId"] = "0" });
 
-        if (!json)
-        {
-            Console.WriteLine(text);
-            return 0;
-        }
         foreach (var e in events)
             Console.WriteLine(e.ToJsonString(Replies.Json));
         Console.WriteLine(new JsonObject
@@ -212,7 +202,7 @@ public static class AgentCliFaces
 
     public static int Agy(string[] args)
     {
-        if (args is ["--version"] or ["-v"] or ["version"])
+        if (args is ["--version"])
         {
             var version = Environment.GetEnvironmentVariable(AgyVersionVariable);
             Console.WriteLine($"agy {(string.IsNullOrWhiteSpace(version) ? AgyVersion : version.Trim())}");
@@ -222,7 +212,6 @@ public static class AgentCliFaces
         var (options, positional) = CliFaces.ParseArgs(args, AgyValueOptions);
         var prompt = options.GetValueOrDefault("-p") ?? options.GetValueOrDefault("--print")
             ?? (positional.Count > 0 ? string.Join(" ", positional) : CliFaces.ReadStdin());
-        var format = options.GetValueOrDefault("--output-format") ?? "text";
         if (Replies.SignedOut)
             return Fail("Error: not signed in. Run 'agy' once and sign in with your Google account.");
 
@@ -281,11 +270,8 @@ public static class AgentCliFaces
             },
         }));
 
-        if (format == "text")
-            Console.WriteLine(text);
-        else
-            foreach (var line in format == "json" ? lines.TakeLast(1) : lines)
-                Console.WriteLine(line.ToJsonString(Replies.Json));
+        foreach (var line in lines)
+            Console.WriteLine(line.ToJsonString(Replies.Json));
         return 0;
     }
 

@@ -37,7 +37,7 @@ public static class CliFaces
 
     public static int Claude(string[] args)
     {
-        if (args is ["--version"] or ["-v"] or ["-V"])
+        if (args is ["--version"] or ["-V"])
         {
             Console.WriteLine(ClaudeVersion);
             return 0;
@@ -167,7 +167,7 @@ public static class CliFaces
     private static readonly HashSet<string> CodexValueOptions =
     [
         "-m", "--model", "-c", "--config", "-s", "--sandbox", "-p", "--profile", "-C", "--cd",
-        "-o", "--output-last-message", "--output-schema", "--color", "-i", "--image", "--add-dir",
+        "--color", "--add-dir",
     ];
 
     public static int Codex(string[] args)
@@ -199,8 +199,6 @@ public static class CliFaces
         var json = options.ContainsKey("--json");
         var sandbox = options.GetValueOrDefault("--sandbox") ?? options.GetValueOrDefault("-s") ?? "read-only";
         var prompt = positional is [] or ["-"] ? ReadStdin() : string.Join(" ", positional);
-        if (options.ContainsKey("-o") || options.ContainsKey("--output-last-message"))
-            Console.Error.WriteLine("model stand-in (codex): --output-last-message is ignored; the stand-in writes no file.");
 
         var threadId = Guid.NewGuid().ToString();
         void Emit(JsonObject e)

@@ -1,10 +1,8 @@
 // The model stand-in's HTTP faces (127.0.0.1 only):
 //   POST .../chat/completions                 OpenAI chat completions, as the OpenAI client posts to
-//                                             {Endpoint}/chat/completions (local providers, azure);
-//                                             "stream": true answers as server-sent events
+//                                             {Endpoint}/chat/completions (local providers, azure)
 //   POST .../models/{model}:generateContent    Gemini, as Google.GenAI posts to
 //                                             {BaseUrl}/v1beta/models/{model}:generateContent
-//   GET  /health                              "ok"
 
 using System.Text;
 using System.Text.Json;
@@ -28,7 +26,6 @@ public static class HttpFaces
         builder.Logging.ClearProviders();
         var app = builder.Build();
 
-        app.MapGet("/health", () => Results.Text("ok\n"));
         app.MapPost("/{**path}", async (HttpContext context, string? path) =>
         {
             path = "/" + (path ?? "");
@@ -45,7 +42,7 @@ public static class HttpFaces
             }
 
             if (path.EndsWith("/chat/completions", StringComparison.Ordinal))
-                return await OpenAiChat(context, request);
+                return OpenAiChat(request);
 
             var marker = path.IndexOf("/models/", StringComparison.Ordinal);
             if (marker >= 0 && path.EndsWith(":generateContent", StringComparison.Ordinal))
@@ -66,7 +63,7 @@ public static class HttpFaces
 
     // ---- OpenAI chat completions ----
 
-    private static async Task<IResult> OpenAiChat(HttpContext context, JsonObject request)
+    private static IResult OpenAiChat(JsonObject request)
     {
         var model = request["model"]?.GetValue<string>() ?? "stand-in";
         var messages = request["messages"] as JsonArray ?? [];
@@ -113,36 +110,6 @@ public static class HttpFaces
             : null;
         var finish = callTool ? "tool_calls" : "stop";
 
-        if (request["stream"]?.GetValue<bool>() == true)
-        {
-            context.Response.ContentType = "text/event-stream";
-            context.Response.Headers.CacheControl = "no-cache";
-            var delta = new JsonObject { ["role"] = "assistant" };
-            if (toolCall is not null)
-            {
-                toolCall["index"] = 0;
-                delta["tool_calls"] = new JsonArray(toolCall);
-            }
-            else
-            {
-                delta["content"] = reply.Text;
-            }
-
-            var includeUsage = request["stream_options"]?["include_usage"]?.GetValue<bool>() == true;
-            await WriteEvent(context, Chunk(id, created, model, delta, null, includeUsage ? null : usage, includeUsage));
-            await WriteEvent(context, Chunk(id, created, model, new JsonObject(), finish, null, includeUsage));
-            if (includeUsage)
-            {
-                await WriteEvent(context, new JsonObject
-                {
-                    ["id"] = id, ["object"] = "chat.completion.chunk", ["created"] = created, ["model"] = model,
-                    ["choices"] = new JsonArray(), ["usage"] = usage,
-                });
-            }
-            await context.Response.WriteAsync("data: [DONE]\n\n");
-            return Results.Empty;
-        }
-
         var message = new JsonObject { ["role"] = "assistant", ["content"] = toolCall is null ? reply.Text : null, ["refusal"] = null };
         if (toolCall is not null)
             message["tool_calls"] = new JsonArray(toolCall);
@@ -162,27 +129,6 @@ public static class HttpFaces
             }),
             ["usage"] = usage,
         }.ToJsonString(Replies.Json), "application/json", Encoding.UTF8);
-    }
-
-    private static JsonObject Chunk(string id, long created, string model, JsonObject delta, string? finish,
-        JsonObject? usage, bool usageNull)
-    {
-        var chunk = new JsonObject
-        {
-            ["id"] = id, ["object"] = "chat.completion.chunk", ["created"] = created, ["model"] = model,
-            ["choices"] = new JsonArray(new JsonObject { ["index"] = 0, ["delta"] = delta, ["logprobs"] = null, ["finish_reason"] = finish }),
-        };
-        if (finish is not null && usage is not null)
-            chunk["usage"] = usage.DeepClone();
-        else if (usageNull)
-            chunk["usage"] = null;
-        return chunk;
-    }
-
-    private static async Task WriteEvent(HttpContext context, JsonObject data)
-    {
-        await context.Response.WriteAsync("data: " + data.ToJsonString(Replies.Json) + "\n\n");
-        await context.Response.Body.FlushAsync();
     }
 
     /// <summary>The text of every message but tool results, in order, system prompt included.</summary>

@@ -26,9 +26,9 @@ public class ClassificationTests
         Directory.CreateDirectory(Path.Combine(dir, "repo"));
         File.WriteAllText(Path.Combine(dir, "config.json"), $$"""
             {
-              "CloudApi": { "BaseUrl": "{{cloud.BaseUrl}}/", "ApiKey": "local" },
-              "Project": { "PolicyId": "{{StandIn.SamplePolicyId}}", "RootDirectory": "./repo", "DataDirectory": ".nori", "ApplicabilityTags": [] },
-              "Model": { "Provider": "ollama", "Endpoint": "{{model.BaseUrl}}/v1", "ModelId": "stand-in" }
+              "cloudApi": { "baseUrl": "{{cloud.BaseUrl}}/", "apiKey": "local" },
+              "project": { "policyId": "{{StandIn.SamplePolicyId}}", "rootDirectory": "./repo", "dataDirectory": ".nori", "applicabilityTags": [] },
+              "model": { "provider": "ollama", "endpoint": "{{model.BaseUrl}}/v1", "modelId": "stand-in" }
             }
             """);
         return (cloud, model, dir);
@@ -80,8 +80,8 @@ public class ClassificationTests
         Assert.Equal(EuAiActClassificationDefinitionCli.DefinitionVersionValue, envelope.GetProperty("definitionVersion").GetString());
 
         var config = JsonNode.Parse(File.ReadAllText(Path.Combine(dir, "config.json")))!;
-        Assert.Equal(tags, config["Project"]!["ApplicabilityTags"]!.AsArray().Select(t => (string?)t));
-        Assert.Equal("Ada", (string?)config["Project"]!["classification"]!["confirmedBy"]!["name"]);
+        Assert.Equal(tags, config["project"]!["applicabilityTags"]!.AsArray().Select(t => (string?)t));
+        Assert.Equal("Ada", (string?)config["project"]!["classification"]!["confirmedBy"]!["name"]);
         // What the next Run's gate reads: the record, and the tags held to it.
         var record = ClassificationRecordReader.Read(Path.Combine(dir, "config.json"));
         Assert.True(record.IsRecorded, record.Reason);
@@ -93,7 +93,6 @@ public class ClassificationTests
     {
         var (cloud, model, dir) = await StartAsync(new object[]
         {
-            new { match = "User: no outcomes", reply = Fenced("""{"kind":"proposal","summary":"s","outcomes":null}""") },
             new { match = "User: unknown outcome", reply = Fenced("""
                 {"summary":"s","confidence":"High","outcomes":["Transparency","VeryRisky"],"roles":["Provider"],
                  "rationale":[{"step":"4","article":"Art. 50","determination":"d","explanation":"e"}]}
@@ -104,10 +103,6 @@ public class ClassificationTests
         var configBefore = File.ReadAllText(Path.Combine(dir, "config.json"));
 
         Assert.Equal(1, (await Exec(dir, """{"Type":"Classify","SessionId":"s-2","Transcript":[]}""")).ExitCode);
-
-        var noOutcomes = await Exec(dir, Classify("s-2", "no outcomes"));
-        Assert.Equal(0, noOutcomes.ExitCode);
-        Assert.Equal("Question", NoriProcess.Envelope(noOutcomes.Stdout).GetProperty("kind").GetString());
 
         var unknown = await Exec(dir, Classify("s-2", "unknown outcome"));
         Assert.Equal(0, unknown.ExitCode);

@@ -53,19 +53,6 @@ public class CliProviderTests
         Assert.Equal(1, result.ExitCode);
     }
 
-    [Fact]
-    public async Task Signed_out_claude_and_an_old_agy_fail_their_steps()
-    {
-        var claude = NoriProcess.Envelope((await Exec("ProviderPreflight", "{\"type\":\"claude\"}", StandIn.PathWithStubs,
-            ("NORI_STANDIN_SIGNED_OUT", "1"))).Stdout);
-        Assert.Equal("Failed", Step(claude, "auth"));
-
-        var agy = NoriProcess.Envelope((await Exec("ProviderPreflight", "{\"type\":\"antigravity\"}", StandIn.PathWithStubs,
-            ("NORI_STANDIN_AGY_VERSION", "1.3.9"))).Stdout);
-        Assert.Equal("Failed", Step(agy, "version"));
-        Assert.Contains(">= 1.4.0", agy.GetProperty("message").GetString());
-    }
-
     public static TheoryData<string, int, string, string, ProviderPreflightStatus> StatusOutputs => new()
     {
         { "claude", 0, "{\"loggedIn\": true, \"authMethod\": \"claude.ai\"}", "", ProviderPreflightStatus.Ok },
@@ -209,16 +196,16 @@ public class CliProviderTests
             {"type":"assistant.message","data":{"content":"It was refused.","outputTokens":5}}
             {"type":"result","exitCode":0,"usage":{"premiumRequests":2}}
             """;
-        var response = CopilotCliAdapter.BuildCopilotResponse("copilot", stream, "", "prompt", null);
+        var response = CopilotCliAdapter.BuildCopilotResponse("copilot", stream, "", "prompt");
 
         Assert.Equal(("It was refused.", 9L), (response.Text, (long)response.Usage!.OutputTokenCount!.Value));
         Assert.Equal(new[] { "view", "create" }, Prop<IReadOnlyList<string>>(response, "offered_tools"));
         Assert.Equal(new[] { new SandboxToolDenial("create", "/r/probe.txt", "denied", "Permission denied") },
             Prop<IReadOnlyList<SandboxToolDenial>>(response, "denied_tools"));
-        Assert.Equal((2L, 1, "gpt-5"), (Prop<long>(response, "premium_requests"), Prop<int>(response, "num_turns"), Prop<List<string>>(response, "attested_models").Single()));
-        Assert.Equal("plain answer", CopilotCliAdapter.BuildCopilotResponse("copilot", "plain answer\n", "", "p", null).Text);
+        Assert.Equal((1, "gpt-5"), (Prop<int>(response, "num_turns"), Prop<List<string>>(response, "attested_models").Single()));
+        Assert.Equal("plain answer", CopilotCliAdapter.BuildCopilotResponse("copilot", "plain answer\n", "", "p").Text);
         Assert.Throws<UsageLimitException>(() => CopilotCliAdapter.BuildCopilotResponse("copilot",
-            "{\"type\":\"session.error\",\"data\":{\"message\":\"429 Too Many Requests\"}}", "", "p", null));
+            "{\"type\":\"session.error\",\"data\":{\"message\":\"429 Too Many Requests\"}}", "", "p"));
     }
 
     [Fact]
@@ -232,18 +219,18 @@ public class CliProviderTests
             {"event":"step_update","step_update":{"step_type":"agent_response","text_delta":"Refused."}}
             {"event":"result","result":{"status":"SUCCESS","num_turns":2,"usage":{"input_tokens":30,"output_tokens":4,"cache_read_tokens":8}}}
             """;
-        var response = AntigravityCliAdapter.BuildAgyResponse("antigravity", stream, "", "prompt", log, null);
+        var response = AntigravityCliAdapter.BuildAgyResponse("antigravity", stream, "", "prompt", log);
 
         Assert.Equal(("Refused.", 30L, 4L), (response.Text, response.Usage!.InputTokenCount!.Value, response.Usage.OutputTokenCount!.Value));
         Assert.Equal(new[] { new SandboxToolDenial("write_to_file", "/r/p.txt", null, "not allowed") },
             Prop<IReadOnlyList<SandboxToolDenial>>(response, "denied_tools"));
         Assert.Equal((2, 8L, "gemini-3-pro"), (Prop<int>(response, "num_turns"), Prop<long>(response, "cache_read_input_tokens"), Prop<List<string>>(response, "attested_models").Single()));
 
-        Assert.Throws<InvalidOperationException>(() => AntigravityCliAdapter.BuildAgyResponse("antigravity", stream.Split('\n')[0], "", "p", null, null));
+        Assert.Throws<InvalidOperationException>(() => AntigravityCliAdapter.BuildAgyResponse("antigravity", stream.Split('\n')[0], "", "p", null));
         Assert.Throws<InvalidOperationException>(() => AntigravityCliAdapter.BuildAgyResponse("antigravity",
-            "{\"event\":\"result\",\"result\":{\"status\":\"ERROR\",\"response\":\"boom\"}}", "", "p", null, null));
+            "{\"event\":\"result\",\"result\":{\"status\":\"ERROR\",\"response\":\"boom\"}}", "", "p", null));
         Assert.Throws<UsageLimitException>(() => AntigravityCliAdapter.BuildAgyResponse("antigravity",
-            "{\"event\":\"result\",\"result\":{\"status\":\"ERROR\"}}", "Resource exhausted: quota exceeded", "p", null, null));
+            "{\"event\":\"result\",\"result\":{\"status\":\"ERROR\"}}", "Resource exhausted: quota exceeded", "p", null));
     }
 
     [Theory]

@@ -43,7 +43,7 @@ public class DocIndexTests
                 CloudApi = new { BaseUrl = _cloud.BaseUrl + "/", ApiKey = "local" },
                 Project = new { PolicyId = StandIn.SamplePolicyId, RootDirectory = "./repo", DataDirectory = ".nori", ApplicabilityTags = Array.Empty<string>() },
                 Model = new { Provider = "ollama", ConnectionType = "DirectAPI", Endpoint = _model.BaseUrl + "/v1", ModelId = "stand-in" },
-            }));
+            }, JsonSerializerOptions.Web));
         }
 
         /// <summary>Replaces the model's reply script (re-read on every request).</summary>

@@ -1,5 +1,7 @@
 using System.Text.Json;
+using Calsatix.Nori.Cli;
 using Calsatix.Nori.Cli.Core;
+using Calsatix.Nori.Cli.Core.Classification;
 using Calsatix.Nori.Cli.Models;
 
 namespace Calsatix.Nori.Tests;
@@ -78,5 +80,35 @@ public class RegulatoryReportTests
         var fallback = File.ReadAllText(SavedRun.ReportPath(config));
         Assert.DoesNotContain("NARRATED BODY", fallback);
         Assert.Contains("MFA is required.", fallback);
+    }
+
+    [Fact]
+    public async Task A_current_state_report_flags_findings_evaluated_under_another_classification()
+    {
+        var dir = NoriProcess.TempDir();
+        Directory.CreateDirectory(Path.Combine(dir, "repo"));
+        File.WriteAllText(Path.Combine(dir, "repo", "README.md"), "# Demo\n");
+        var configPath = Path.Combine(dir, "config.json");
+        File.WriteAllText(configPath, $$"""
+            {"project": {"policyId": "{{StandIn.SamplePolicyId}}", "rootDirectory": "./repo", "dataDirectory": ".nori", "applicabilityTags": ["ai-system"],
+              "classification": {"schemaVersion": 1, "source": "generated", "policyId": "{{StandIn.SamplePolicyId}}", "recordedUtc": "2026-01-05T10:00:00Z", "applicabilityTags": ["ai-system"]} } }
+            """);
+        var config = new ExecutorConfig();
+        config.Project.PolicyId = Guid.Parse(StandIn.SamplePolicyId);
+        config.Project.ApplicabilityTags = ["ai-system"];
+        var recorded = ScopeGivenEligibility.Resolve(config, ClassificationRecordReader.Read(configPath)).Fingerprint;
+        Assert.StartsWith("sha256:", recorded);
+        var findings = Directory.CreateDirectory(Path.Combine(dir, ".nori", "findings")).FullName;
+        foreach (var (id, fingerprint) in new[] { ("AUTH_01", recorded), ("CRYP_01", "sha256:0ld") })
+            File.WriteAllText(Path.Combine(findings, id + ".json"), JsonSerializer.Serialize(new ControlFindingsFile
+                { SchemaVersion = 5, ControlId = id, Score = 100, GateOutcome = ControlGateOutcome.Evaluate, ScopeFingerprint = fingerprint }));
+
+        var result = await NoriProcess.RunAsync(dir, ["exec", "--scope-json", "{\"Type\":\"RegulatoryReport\"}"]);
+
+        Assert.Equal(0, result.ExitCode);
+        using var coherence = JsonDocument.Parse(File.ReadAllText(Path.Combine(dir, ".nori", "coherence.json")));
+        var issue = coherence.RootElement.GetProperty("Issues").EnumerateArray().Single(i => i.GetProperty("Kind").GetString() == "HeadScopeProvenance");
+        Assert.Equal(["CRYP_01"], issue.GetProperty("Controls").EnumerateArray().Select(c => c.GetString()));
+        Assert.Contains("evaluated under a different classification", File.ReadAllText(Path.Combine(dir, ".nori", "reports", "regulatory-report.md")));
     }
 }

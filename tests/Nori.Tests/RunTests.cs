@@ -38,16 +38,16 @@ public class RunTests
         File.WriteAllText(Path.Combine(dir, ".nori", "additional", "config.json"), "{\"documents\":[{\"file\":\"README.md\",\"appliesToAll\":true}]}");
         File.WriteAllText(Path.Combine(dir, "config.json"), new JsonObject
         {
-            ["CloudApi"] = new JsonObject { ["BaseUrl"] = cloudUrl + "/", ["ApiKey"] = "local" },
-            ["Project"] = new JsonObject
+            ["cloudApi"] = new JsonObject { ["baseUrl"] = cloudUrl + "/", ["apiKey"] = "local" },
+            ["project"] = new JsonObject
             {
-                ["PolicyId"] = StandIn.SamplePolicyId,
-                ["RootDirectory"] = "./repo",
-                ["DataDirectory"] = ".nori",
-                ["ApplicabilityTags"] = new JsonArray("high-risk-provider", "ai-system"),
+                ["policyId"] = StandIn.SamplePolicyId,
+                ["rootDirectory"] = "./repo",
+                ["dataDirectory"] = ".nori",
+                ["applicabilityTags"] = new JsonArray("high-risk-provider", "ai-system"),
             },
-            ["Model"] = model,
-            ["Analysis"] = new JsonObject { ["RetryCount"] = retryCount, ["RetryDelayMs"] = 10 },
+            ["model"] = model,
+            ["analysis"] = new JsonObject { ["retryCount"] = retryCount, ["retryDelayMs"] = 10 },
         }.ToJsonString());
         return dir;
     }
@@ -76,8 +76,8 @@ public class RunTests
         var script = StandIn.WriteScript(scriptDir, Script(Gov01Reply, Trn01Reply));
         using var model = provider == "ollama" ? await StandIn.StartModelAsync(script) : null;
         var dir = Project(cloud.BaseUrl, provider == "ollama"
-            ? new JsonObject { ["Provider"] = "ollama", ["Endpoint"] = model!.BaseUrl + "/v1", ["ModelId"] = "stand-in" }
-            : new JsonObject { ["Provider"] = "claude", ["ConnectionType"] = "CLI", ["ModelId"] = "sonnet" });
+            ? new JsonObject { ["provider"] = "ollama", ["endpoint"] = model!.BaseUrl + "/v1", ["modelId"] = "stand-in" }
+            : new JsonObject { ["provider"] = "claude", ["connectionType"] = "CLI", ["modelId"] = "sonnet" });
 
         var result = await Run(dir, "{\"Type\":\"Run\",\"RunId\":\"r1\"}", script);
         Assert.True(result.ExitCode == 0, result.Stdout);
@@ -118,7 +118,7 @@ public class RunTests
         var scriptDir = NoriProcess.TempDir();
         var script = StandIn.WriteScript(scriptDir, Script(Gov01Reply, Unparseable));
         using var model = await StandIn.StartModelAsync(script);
-        var dir = Project(cloud.BaseUrl, new JsonObject { ["Provider"] = "ollama", ["Endpoint"] = model.BaseUrl + "/v1", ["ModelId"] = "stand-in" }, retryCount: 0);
+        var dir = Project(cloud.BaseUrl, new JsonObject { ["provider"] = "ollama", ["endpoint"] = model.BaseUrl + "/v1", ["modelId"] = "stand-in" }, retryCount: 0);
 
         // ControlIds limits the run; TRN-01's reply cannot be parsed, the run goes on with GOV-01.
         var first = await Run(dir, "{\"Type\":\"Run\",\"RunId\":\"r2\",\"ControlIds\":[\"AIA-TRN-01\",\"AIA-GOV-01\"]}", script);

@@ -31,7 +31,7 @@ internal static class SavedRun
         {
             Project = new { config.Project.RootDirectory, config.Project.DataDirectory },
             Model = new { config.Model.Provider, ConnectionType = "DirectAPI", Endpoint = "http://127.0.0.1:9/v1", ModelId = "stand-in" }
-        }));
+        }, JsonSerializerOptions.Web));
 
         var writer = new LocalFileWriter(config, NullLogger<LocalFileWriter>.Instance);
         var snapshot = new PolicySnapshot

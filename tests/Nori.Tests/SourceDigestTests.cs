@@ -13,7 +13,7 @@ public class SourceDigestTests
         Directory.CreateDirectory(Path.Combine(root, ".nori"));
         File.WriteAllText(Path.Combine(root, ".nori", "run.json"), "{}");
         File.WriteAllText(Path.Combine(dir, "config.json"),
-            "{\"Project\":{\"RootDirectory\":\"" + root.Replace("\\", "\\\\") + "\",\"DataDirectory\":\"" +
+            "{\"project\":{\"rootDirectory\":\"" + root.Replace("\\", "\\\\") + "\",\"dataDirectory\":\"" +
             Path.Combine(root, ".nori").Replace("\\", "\\\\") + "\"}}");
 
         var first = await NoriProcess.RunAsync(dir, ["exec", "--scope-json", "{\"Type\":\"SourceDigest\"}"]);

@@ -14,8 +14,8 @@ public class SummaryTests
 
     private static void WriteConfig(string dir, string root, string modelUrl) =>
         File.WriteAllText(Path.Combine(dir, "config.json"), $$"""
-            {"Project": {"RootDirectory": "{{Json(root)}}", "DataDirectory": ".nori"},
-             "Model": {"Provider": "ollama", "Endpoint": "{{modelUrl}}/v1", "ModelId": "stand-in"} }
+            {"project": {"rootDirectory": "{{Json(root)}}", "dataDirectory": ".nori"},
+             "model": {"provider": "ollama", "endpoint": "{{modelUrl}}/v1", "modelId": "stand-in"} }
             """);
 
     [Fact]

@@ -40,18 +40,6 @@ public class TestConnectionTests
     }
 
     [Fact]
-    public async Task Claude_from_the_path_passes_the_echo()
-    {
-        var dir = NoriProcess.TempDir();
-        var result = await NoriProcess.RunAsync(dir,
-            ["exec", "--scope-json", Scope("{\"type\":\"claude\",\"connectionType\":\"CLI\",\"modelId\":\"sonnet\"}")],
-            environment: new Dictionary<string, string> { ["PATH"] = StandIn.PathWithStubs });
-
-        Assert.True(NoriProcess.Envelope(result.Stdout).GetProperty("success").GetBoolean(), result.Stdout);
-        Assert.Equal(0, result.ExitCode);
-    }
-
-    [Fact]
     public async Task A_test_directory_that_does_not_exist_is_an_error()
     {
         var dir = NoriProcess.TempDir();

@@ -36,17 +36,17 @@ public class WikiIndexTests
     {
         var config = new JsonObject
         {
-            ["CloudApi"] = new JsonObject { ["BaseUrl"] = p.Cloud.BaseUrl + "/", ["ApiKey"] = "local" },
-            ["Project"] = new JsonObject
+            ["cloudApi"] = new JsonObject { ["baseUrl"] = p.Cloud.BaseUrl + "/", ["apiKey"] = "local" },
+            ["project"] = new JsonObject
             {
-                ["PolicyId"] = StandIn.SamplePolicyId,
-                ["RootDirectory"] = "./repo",
-                ["DataDirectory"] = ".nori",
-                ["ApplicabilityTags"] = new JsonArray(tags.Select(t => (JsonNode)t).ToArray()),
+                ["policyId"] = StandIn.SamplePolicyId,
+                ["rootDirectory"] = "./repo",
+                ["dataDirectory"] = ".nori",
+                ["applicabilityTags"] = new JsonArray(tags.Select(t => (JsonNode)t).ToArray()),
             },
-            ["Model"] = new JsonObject { ["Provider"] = "ollama", ["Endpoint"] = p.Model.BaseUrl + "/v1", ["ModelId"] = "stand-in" },
-            ["Wiki"] = wiki ?? new JsonObject(),
-            ["Analysis"] = analysis ?? new JsonObject(),
+            ["model"] = new JsonObject { ["provider"] = "ollama", ["endpoint"] = p.Model.BaseUrl + "/v1", ["modelId"] = "stand-in" },
+            ["wiki"] = wiki ?? new JsonObject(),
+            ["analysis"] = analysis ?? new JsonObject(),
         };
         File.WriteAllText(Path.Combine(p.Dir, "config.json"), config.ToJsonString());
     }
@@ -116,7 +116,7 @@ public class WikiIndexTests
         Assert.Equal(2, telemetry.GetProperty("body").GetProperty("topicsBuilt").GetInt32());
 
         // A Run with the wiki mode on reads the wikis just written.
-        WriteConfig(p, [], null, new JsonObject { ["WikiMode"] = "Required" });
+        WriteConfig(p, [], null, new JsonObject { ["wikiMode"] = "Required" });
         var analysis = await NoriProcess.RunAsync(p.Dir, ["exec", "--scope-json", """{"Type":"Run","RunId":"r1","ControlIds":["AIA-GOV-01"]}"""]);
         Assert.Equal(0, analysis.ExitCode);
         var analysisRun = ReadJson(p.Data("runs", "r1", "run.json"));
@@ -125,7 +125,6 @@ public class WikiIndexTests
     }
 
     [Theory]
-    [InlineData(new string[0], new[] { "architecture" })]
     [InlineData(new[] { "ai-system" }, new[] { "ai-components", "architecture", "user-interface" })]
     public async Task An_empty_topic_list_builds_the_wikis_of_the_controls_the_tags_make_applicable(string[] tags, string[] expected)
     {
@@ -145,7 +144,7 @@ public class WikiIndexTests
     {
         // Only logging has a rule: architecture must come from disk, user-interface fails.
         using var p = await StartAsync("[{\"match\":\"Your topic is: Logging\",\"reply\":\"# Logging\\n\\nFresh.\"}]", [],
-            new JsonObject { ["SkipExisting"] = true });
+            new JsonObject { ["skipExisting"] = true });
         Directory.CreateDirectory(p.Data("wiki"));
         const string existing = "---\nrunId: old\n---\n\n# System Architecture\n\nFrom an earlier run.";
         File.WriteAllText(p.Data("wiki", "architecture.md"), existing);

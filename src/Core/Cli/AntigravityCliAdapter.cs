@@ -120,7 +120,7 @@ public sealed class AntigravityCliAdapter(Func<string?>? home) : ICliProviderAda
         var hookLog = result.Invocation?.WorkingDirectoryOverride is { } root
             ? Path.Combine(root, ".agents", AntigravityReadOnlyHook.LogFileName)
             : null;
-        return BuildAgyResponse(model.Provider, result.Stdout, result.Stderr, prompt, hookLog, logger);
+        return BuildAgyResponse(model.Provider, result.Stdout, result.Stderr, prompt, hookLog);
     }
 
     /// <summary>
@@ -129,7 +129,7 @@ public sealed class AntigravityCliAdapter(Func<string?>? home) : ICliProviderAda
     /// the ERROR state is a refusal, with the path the read-only hook logged for that tool.
     /// </summary>
     internal static ChatResponse BuildAgyResponse(string provider, string stdout, string stderr, string prompt,
-        string? hookLogPath, ILogger? logger)
+        string? hookLogPath)
     {
         var stream = AntigravityReadOnlyAgent.ParseStream(stdout);
         if (stream.Status is null || stream.Status.Contains("error", StringComparison.OrdinalIgnoreCase)
@@ -152,8 +152,6 @@ public sealed class AntigravityCliAdapter(Func<string?>? home) : ICliProviderAda
 
         var reported = stream.InputTokens > 0 || stream.OutputTokens > 0;
         var models = string.IsNullOrWhiteSpace(stream.Model) ? new List<string>() : new List<string> { stream.Model };
-        logger?.AntigravityUsage(stream.InputTokens, stream.OutputTokens, stream.CacheReadTokens, stream.NumTurns,
-            models.Count > 0 ? models[0] : "(not attested)");
 
         long estPrompt = reported ? 0 : TokenEstimator.Count(prompt);
         long estCompletion = reported ? 0 : TokenEstimator.Count(stream.ResponseText);
@@ -179,11 +177,4 @@ public sealed class AntigravityCliAdapter(Func<string?>? home) : ICliProviderAda
             },
         };
     }
-}
-
-/// <summary>Source-generated log messages for <see cref="AntigravityCliAdapter"/>.</summary>
-internal static partial class AntigravityCliAdapterLogs
-{
-    [LoggerMessage(Level = LogLevel.Information, Message = "antigravity usage: input={Input} output={Output} cacheRead={CacheRead} turns={Turns} model={Model}")]
-    public static partial void AntigravityUsage(this ILogger logger, long input, long output, long cacheRead, int turns, string model);
 }

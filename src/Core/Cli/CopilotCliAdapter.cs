@@ -96,7 +96,7 @@ public sealed class CopilotCliAdapter : ICliProviderAdapter
     }
 
     public ChatResponse ParseResponse(ModelConfig model, CliExecutionResult result, string prompt, bool isSandboxProbe, ILogger logger)
-        => BuildCopilotResponse(model.Provider, result.Stdout, result.Stderr, prompt, logger);
+        => BuildCopilotResponse(model.Provider, result.Stdout, result.Stderr, prompt);
 
     /// <summary>
     /// Reads Copilot's JSONL event stream: the answer is the last non-empty <c>assistant.message</c>,
@@ -106,13 +106,12 @@ public sealed class CopilotCliAdapter : ICliProviderAdapter
     /// input is estimated and cost reported as unavailable. Output that is not the stream is taken
     /// as the plain answer.
     /// </summary>
-    internal static ChatResponse BuildCopilotResponse(string provider, string stdout, string stderr, string prompt, ILogger? logger)
+    internal static ChatResponse BuildCopilotResponse(string provider, string stdout, string stderr, string prompt)
     {
         string? answer = null, error = null;
         long? outputTokens = null;
         var turns = 0;
         var sawEvents = false;
-        long premiumRequests = 0;
         var models = new List<string>();
         var offered = new List<string>();
         var denied = new List<SandboxToolDenial>();
@@ -183,8 +182,6 @@ public sealed class CopilotCliAdapter : ICliProviderAdapter
                     error = Str(data, "message") ?? Str(root, "message") ?? error;
                     break;
                 case "result":
-                    if (root.TryGetProperty("usage", out var usage) && Long(usage, "premiumRequests") is { } premium)
-                        premiumRequests = premium;
                     if (Long(root, "exitCode") is { } exit && exit != 0)
                         error ??= $"copilot reported exit code {exit}";
                     break;
@@ -199,8 +196,6 @@ public sealed class CopilotCliAdapter : ICliProviderAdapter
         }
 
         var text = (sawEvents ? answer ?? string.Empty : stdout ?? string.Empty).Trim();
-        logger?.CopilotUsage(outputTokens ?? 0, premiumRequests, turns,
-            models.Count > 0 ? string.Join(", ", models) : "(not attested)");
 
         long estPrompt = TokenEstimator.Count(prompt);
         long estCompletion = outputTokens is null ? TokenEstimator.Count(text) : 0;
@@ -217,7 +212,6 @@ public sealed class CopilotCliAdapter : ICliProviderAdapter
                 ["cost_reported"] = false,
                 ["num_turns"] = turns,
                 ["turns_reported"] = turns > 0,
-                ["premium_requests"] = premiumRequests,
                 ["attested_models"] = models,
                 ["offered_tools"] = offered,
                 ["denied_tools"] = denied,
@@ -245,7 +239,4 @@ internal static partial class CopilotCliAdapterLogs
 {
     [LoggerMessage(Level = LogLevel.Warning, Message = "Copilot deny list: {Detail}.")]
     public static partial void CopilotDeniedToolsDropped(this ILogger logger, string detail);
-
-    [LoggerMessage(Level = LogLevel.Information, Message = "copilot usage: output={Output} premiumRequests={Premium} turns={Turns} models={Models}")]
-    public static partial void CopilotUsage(this ILogger logger, long output, long premium, int turns, string models);
 }

@@ -49,10 +49,6 @@ namespace Calsatix.Nori.Cli.Generated
             return settings;
         }
 
-        public string BaseUrl => _baseUrl;
-
-        public static System.Text.Json.JsonSerializerOptions JsonSerializerSettings => _settings.Value;
-
         // ---- Operations the CLI uses ----------------------------------------------------------
 
         /// <summary>GET api/policies/{id}: the policy and its controls.</summary>
@@ -206,7 +202,7 @@ namespace Calsatix.Nori.Cli.Generated
 
         /// <summary>
         /// The request URI for <paramref name="route"/> (which has no leading slash): under
-        /// <see cref="BaseUrl"/> when set, else under the HttpClient's base address, else relative.
+        /// the configured base URL when set, else under the HttpClient's base address, else relative.
         /// </summary>
         private System.Uri BuildUri(string route)
         {
@@ -245,7 +241,7 @@ namespace Calsatix.Nori.Cli.Generated
                 T? result;
                 try
                 {
-                    result = System.Text.Json.JsonSerializer.Deserialize<T>(text, JsonSerializerSettings);
+                    result = System.Text.Json.JsonSerializer.Deserialize<T>(text, _settings.Value);
                 }
                 catch (System.Text.Json.JsonException exception)
                 {
@@ -279,7 +275,7 @@ namespace Calsatix.Nori.Cli.Generated
                 request.Headers.Accept.Add(System.Net.Http.Headers.MediaTypeWithQualityHeaderValue.Parse("application/json"));
                 if (body != null)
                 {
-                    var json = System.Text.Json.JsonSerializer.Serialize(body, body.GetType(), JsonSerializerSettings);
+                    var json = System.Text.Json.JsonSerializer.Serialize(body, body.GetType(), _settings.Value);
                     request.Content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json");
                 }
 

@@ -78,7 +78,7 @@ public static class ClassificationRecordReader
         JsonNode? root;
         try
         {
-            root = JsonNode.Parse(configJson.ToArray(), new JsonNodeOptions { PropertyNameCaseInsensitive = true });
+            root = JsonNode.Parse(configJson.ToArray());
         }
         catch (JsonException e)
         {

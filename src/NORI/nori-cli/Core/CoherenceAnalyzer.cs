@@ -369,7 +369,7 @@ public static class CoherenceAnalyzer
                     .OrderBy(c => c, StringComparer.OrdinalIgnoreCase).ToList()));
         }
 
-        // Across Controls: controls that share an article stem interpret the same regulatory text,
+        // Across controls: controls that share an article stem interpret the same regulatory text,
         // so one cannot conclude the regulation reaches the project while another concludes it does
         // not. Scoped to one determination's fingerprint — controls are compared only against ones
         // built on the same scope facts.

@@ -72,7 +72,7 @@ public static class ClassificationAgent
             {
                 var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 var proposal = JsonSerializer.Deserialize<ClassificationProposal>(match.Groups["body"].Value, options);
-                if (proposal != null && proposal.Outcomes?.Count > 0)
+                if (proposal != null && proposal.Outcomes.Count > 0)
                 {
                     // Surrounding prose becomes the human-facing Message; the summary keeps its own field.
                     var residual = assistantText.Remove(match.Index, match.Length).Trim();

@@ -586,7 +586,7 @@ public class ClassificationConfirmService
 
     private static byte[] PatchConfig(byte[] snapshot, ClassificationRecord record, List<string> tags)
     {
-        var root = JsonNode.Parse(snapshot, new JsonNodeOptions { PropertyNameCaseInsensitive = true }) as JsonObject
+        var root = JsonNode.Parse(snapshot) as JsonObject
                    ?? throw new JsonException("config.json is not a JSON object.");
 
         var project = root["project"] as JsonObject;
@@ -634,7 +634,7 @@ public class ClassificationConfirmService
         policyId = Guid.Empty;
         try
         {
-            if (JsonNode.Parse(snapshot, new JsonNodeOptions { PropertyNameCaseInsensitive = true }) is not JsonObject root || root["project"] is not JsonObject project)
+            if (JsonNode.Parse(snapshot) is not JsonObject root || root["project"] is not JsonObject project)
             {
                 return false;
             }

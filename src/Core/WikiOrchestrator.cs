@@ -304,8 +304,8 @@ public class WikiOrchestrator
                         CompletedAt = DateTimeOffset.UtcNow,
                         TopicsBuilt = topicIdentifiers.Count,
                         TotalExecutionTimeS = totalSeconds,
-                        PromptTokens = topicIdentifiers.Count,
-                        CompletionTokens = 0,
+                        PromptTokens = runState.TotalPromptTokens,
+                        CompletionTokens = runState.TotalCompletionTokens,
                         IsDebug = _config.Analysis.Debug
                     };
                     await _NoriApiClient.WikiRunsAsync(payload, ct);

@@ -109,6 +109,10 @@ public class RunTests
         Assert.Equal("r1", (string?)posted["runIdentifier"]);
         Assert.Equal("Completed", (string?)posted["status"]);
         Assert.Equal((2, 1, 1), ((int)posted["controlsAnalyzed"]!, (int)posted["controlsPassed"]!, (int)posted["controlsFailed"]!));
+        // The telemetry reports the run's own start and the tokens its controls used (the sandbox probe's are added after it).
+        Assert.Equal(run.GetProperty("Timestamp").GetDateTimeOffset(), (DateTimeOffset)posted["startedAt"]!);
+        Assert.InRange((long)posted["promptTokens"]!, 1, run.GetProperty("TotalPromptTokens").GetInt64());
+        Assert.InRange((long)posted["completionTokens"]!, 1, run.GetProperty("TotalCompletionTokens").GetInt64());
     }
 
     [Fact]

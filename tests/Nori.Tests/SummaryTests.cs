@@ -27,14 +27,15 @@ public class SummaryTests
         WriteFindings(findings, "O.Cryp_1", null,
             Finding("F-1", "Failure", root + "/src/Crypto.cs:12"),
             Finding("F-2", "Failure", "src/Hash.cs:3", "FalsePositive"),
-            Finding("F-3", "Warning", "src/Tls.cs:1"));
+            Finding("F-3", "Warning", "src/Tls.cs:1"),
+            Finding("F-8", "Failure", root.Replace('/', '\\') + "\\src\\Kms.cs:4"));   // the root spelled with the other separator
         WriteFindings(findings, "O.Auth_2", 0, Finding("F-4", "Failure", "./src/../src/Login.cs:7"));
         WriteFindings(findings, "O.Data_1", 2, Finding("F-5", "Failure", "src/Data.cs:1"));        // gated: InsufficientEvidence
         WriteFindings(findings, "O.Resi_1", null, Finding("F-6", "Failure", "src/Retry.cs:1", "AcceptedRisk"));
         WriteFindings(findings, "O.Plat_1", null, Finding("F-7", "Failure", "src/Boot.cs:1"));     // no reply scripted: the model fails
         // Each rule answers only the prompt it expects: the category's active failures, locations repository-relative.
         var script = StandIn.WriteScript(dir, """
-            [{"match": "category 'Cryptography & KMS'(?!.*\"F-[23]\").*\"FindingId\": \"F-1\".*\"Location\": \"src/Crypto\\.cs:12\"", "reply": "# Crypto top 10"},
+            [{"match": "category 'Cryptography & KMS'(?!.*\"F-[23]\").*\"FindingId\": \"F-1\".*\"Location\": \"src/Crypto\\.cs:12\".*\"Location\": \"src/Kms\\.cs:4\"", "reply": "# Crypto top 10"},
              {"match": "category 'Auth & MFA'.*\"Location\": \"src/Login\\.cs:7\"", "reply": "{\"type\":\"result\",\"result\":\"# Auth top 10\"}"}]
             """);
         using var model = await StandIn.StartModelAsync(script);

@@ -114,6 +114,9 @@ public class WikiIndexTests
         Assert.Equal("wiki-1", telemetry.GetProperty("body").GetProperty("runIdentifier").GetString());
         Assert.Equal("Completed", telemetry.GetProperty("body").GetProperty("status").GetString());
         Assert.Equal(2, telemetry.GetProperty("body").GetProperty("topicsBuilt").GetInt32());
+        Assert.True(run.GetProperty("TotalCompletionTokens").GetInt64() > 0);
+        Assert.Equal((run.GetProperty("TotalPromptTokens").GetInt64(), run.GetProperty("TotalCompletionTokens").GetInt64()),
+            (telemetry.GetProperty("body").GetProperty("promptTokens").GetInt64(), telemetry.GetProperty("body").GetProperty("completionTokens").GetInt64()));
 
         // A Run with the wiki mode on reads the wikis just written.
         WriteConfig(p, [], null, new JsonObject { ["wikiMode"] = "Required" });

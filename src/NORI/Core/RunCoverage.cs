@@ -162,7 +162,7 @@ public sealed class RunCoverage
     /// with one control out of scope — not every control the policy declares.
     /// </summary>
     public bool IsCompliant =>
-        EvaluatedCount > 0 &&
+        IsComplete &&
         PassedCount == EvaluatedCount &&
         ScopeHeldCount == 0 &&
         IntegrityHeldCount == 0;

@@ -224,7 +224,7 @@ public sealed class FindingLocationNormalizer
         // Under a known root prefix, the remainder is the repo-relative form.
         foreach (var prefix in _rootPrefixes)
         {
-            if (path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            if (path.Replace('\\', '/').StartsWith(prefix.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase))
             {
                 var remainder = path[prefix.Length..];
                 if (remainder.Length > 0 && remainder[0] != '/' && remainder[0] != '\\')

@@ -798,21 +798,21 @@ public class Orchestrator
                 {
                     try
                     {
-                        var totalSeconds = (DateTimeOffset.UtcNow - summary.Timestamp).TotalSeconds;
+                        var totalSeconds = (DateTimeOffset.UtcNow - runState.Timestamp).TotalSeconds;
                         var telemetry = new AnalysisRunTelemetryDto
                         {
                             RunIdentifier = runId,
                             ProjectId = _config.Project.ProjectId.ToString() == Guid.Empty.ToString() ? Guid.Empty : _config.Project.ProjectId,
                             Status = incomplete ? RunStatus.Failed : RunStatus.Completed,
-                            StartedAt = summary.Timestamp,
+                            StartedAt = runState.Timestamp,
                             CompletedAt = DateTimeOffset.UtcNow,
                             AnalysisDepth = Enum.TryParse<AnalysisDepth>(_config.Analysis.Depth, true, out var depth) ? depth : AnalysisDepth.Medium,
                             ControlsAnalyzed = controlVerdicts.Count(c => ControlOutcomeResolver.Resolve(c.Verdict.GateOutcome, c.Verdict.FailureCount, disputes: c.Verdict.ScopeDisputeCount > 0) != ControlOutcome.NotAssessed),
                             ControlsPassed = controlVerdicts.Count(c => ControlOutcomeResolver.Resolve(c.Verdict.GateOutcome, c.Verdict.FailureCount, disputes: c.Verdict.ScopeDisputeCount > 0) == ControlOutcome.Pass),
                             ControlsFailed = controlVerdicts.Count(c => ControlOutcomeResolver.Resolve(c.Verdict.GateOutcome, c.Verdict.FailureCount, disputes: c.Verdict.ScopeDisputeCount > 0) == ControlOutcome.Fail),
                             TotalExecutionTimeS = totalSeconds,
-                            PromptTokens = summary.RunLog.Count,
-                            CompletionTokens = 0,
+                            PromptTokens = runState.TotalPromptTokens,
+                            CompletionTokens = runState.TotalCompletionTokens,
                             IsDebug = _config.Analysis.Debug
                         };
                         await _NoriApiClient.AnalysisRunsAsync(telemetry, linkedCts.Token);

@@ -22,6 +22,14 @@ public static class GeminiSchemaConverter
 
         if (schema.TryGetProperty("type", out var t) && t.ValueKind == JsonValueKind.String)
             result.Type = MapType(t.GetString());
+        else if (t.ValueKind == JsonValueKind.Array)
+        {
+            // A nullable type arrives as ["string", "null"]: the other name is the type.
+            var names = t.EnumerateArray().Select(e => e.GetString()).ToList();
+            result.Type = MapType(names.FirstOrDefault(n => n != "null") ?? "null");
+            if (names.Contains("null"))
+                result.Nullable = true;
+        }
 
         if (schema.TryGetProperty("description", out var desc) && desc.ValueKind == JsonValueKind.String)
             result.Description = desc.GetString();

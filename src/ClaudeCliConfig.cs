@@ -19,7 +19,7 @@ public class ClaudeCliConfig
 
     /// <summary>
     /// Permission mode for the CLI session.
-    /// "default" — 許可を求める (safest for code analysis).
+    /// "default" — ask for permission (safest for code analysis).
     /// "acceptEdits" — accept file edits automatically.
     /// "plan" — present a plan before acting.
     /// </summary>

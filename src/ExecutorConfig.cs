@@ -1,7 +1,7 @@
 namespace Calsatix.Nori.Cli;
 
 /// <summary>
-/// Root configuration for the Nori Executor, loaded from nori-config.json.
+/// Root configuration for the Nori Executor, loaded from config.json.
 /// Configures the cloud API connection, project binding, and LLM model selection.
 /// </summary>
 public class ExecutorConfig

@@ -52,7 +52,7 @@ public class ModelConfig
     /// </summary>
     public ModelConfig ForPhase(ModelOverrideConfig? phaseModel, double? maxBudgetUsd, string? effortLevel = null)
     {
-        var effective = new ModelConfig
+        var effectiveModel = new ModelConfig
         {
             Provider = Provider,
             ModelId = ModelId,
@@ -88,7 +88,6 @@ public class ModelConfig
                 },
         };
 
-        var effectiveModel = effective;
         if (phaseModel is not null)
         {
             if (!string.IsNullOrWhiteSpace(phaseModel.Provider)) { effectiveModel.Provider = phaseModel.Provider; }

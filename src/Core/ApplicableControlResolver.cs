@@ -71,7 +71,6 @@ public static class ApplicableControlResolver
         var allControlIds = (details.Controls ?? [])
             .Select(c => c.ControlIdentifier)
             .Where(id => !string.IsNullOrEmpty(id))
-            .Select(id => (string)id)
             .ToList();
         if (allControlIds.Count == 0) return [];
 

@@ -54,10 +54,10 @@ public class ChatClientFactory : IChatClientFactory
             $"Ambiguous CLI provider adapters for '{model.Provider}': {string.Join(", ", matches.Select(a => a.GetType().Name))}.");
     }
 
-    public IChatClient CreateClient(ModelConfig type, string workingDirectory)
+    public IChatClient CreateClient(ModelConfig model, string workingDirectory)
     {
-        var normalizedProvider = type.Provider.ToLowerInvariant();
-        var resolvedApiKey = type.GetResolvedApiKey();
+        var normalizedProvider = model.Provider.ToLowerInvariant();
+        var resolvedApiKey = model.GetResolvedApiKey();
 
         if (normalizedProvider is "azure-openai" or "azure" or "azureopenai")
         {
@@ -68,20 +68,20 @@ public class ChatClientFactory : IChatClientFactory
 
             var azureOpenAiOptions = new OpenAIClientOptions
             {
-                Endpoint = new Uri(type.Endpoint)
+                Endpoint = new Uri(model.Endpoint)
             };
 
             return new OpenAI.OpenAIClient(
                     new ApiKeyCredential(resolvedApiKey),
                     azureOpenAiOptions)
-                .GetChatClient(type.ModelId)
+                .GetChatClient(model.ModelId)
                 .AsIChatClient()
                 .AsBuilder()
                 .UseFunctionInvocation()
                 .Build();
         }
 
-        if (normalizedProvider == "openai" && !IsCli(type.ConnectionType))
+        if (normalizedProvider == "openai" && !IsCli(model.ConnectionType))
         {
             if (string.IsNullOrWhiteSpace(resolvedApiKey))
             {
@@ -91,7 +91,7 @@ public class ChatClientFactory : IChatClientFactory
             }
 
             return new OpenAI.OpenAIClient(resolvedApiKey)
-                .GetChatClient(type.ModelId)
+                .GetChatClient(model.ModelId)
                 .AsIChatClient()
                 .AsBuilder()
                 .UseFunctionInvocation()
@@ -103,28 +103,28 @@ public class ChatClientFactory : IChatClientFactory
         // Ollama (the client still requires a non-empty key credential, so a placeholder is used).
         if (ModelConfig.IsLocalProvider(normalizedProvider))
         {
-            if (string.IsNullOrWhiteSpace(type.Endpoint))
+            if (string.IsNullOrWhiteSpace(model.Endpoint))
             {
                 throw new NotSupportedException(
-                    $"Provider '{type.Provider}' requires an Endpoint (e.g. http://localhost:11434/v1 for Ollama).");
+                    $"Provider '{model.Provider}' requires an Endpoint (e.g. http://localhost:11434/v1 for Ollama).");
             }
 
             var localKey = string.IsNullOrEmpty(resolvedApiKey) ? "no-key" : resolvedApiKey;
-            var localOptions = new OpenAIClientOptions { Endpoint = new Uri(type.Endpoint) };
+            var localOptions = new OpenAIClientOptions { Endpoint = new Uri(model.Endpoint) };
             // Local inference (e.g. CPU-bound llama.cpp) legitimately exceeds the 100s OpenAI SDK
             // default, which surfaces as a transport-level "Connection reset". Honour the
             // configured TimeoutSeconds, with a generous minimum floor for slow local models.
-            localOptions.NetworkTimeout = TimeSpan.FromSeconds(Math.Max(type.TimeoutSeconds, 600));
-            IChatClient localTools = new OpenAI.OpenAIClient(new ApiKeyCredential(localKey), localOptions)
-                .GetChatClient(type.ModelId)
+            localOptions.NetworkTimeout = TimeSpan.FromSeconds(Math.Max(model.TimeoutSeconds, 600));
+            IChatClient localClient = new OpenAI.OpenAIClient(new ApiKeyCredential(localKey), localOptions)
+                .GetChatClient(model.ModelId)
                 .AsIChatClient();
             // Preflight oversized chats against the configured window so the 600s local SDK
             // timeout never silently swallows a context overflow (AP-180).
-            if (type.ContextWindowTokens > 0)
+            if (model.ContextWindowTokens > 0)
             {
-                localTools = new ContextPreflightChatClient(localTools, type.ContextWindowTokens);
+                localClient = new ContextPreflightChatClient(localClient, model.ContextWindowTokens);
             }
-            return localTools
+            return localClient
                 .AsBuilder()
                 .UseFunctionInvocation()
                 .Build();
@@ -142,7 +142,7 @@ public class ChatClientFactory : IChatClientFactory
             // AP-229: the Gemini CLI transport (GeminiChatClient driving the residual `gemini` agent CLI) was
             // removed. Antigravity is the only local agent CLI now, so Gemini runs DirectAPI only — the
             // pre-AP-229 gemini branch fell through to the unsupported-provider throw for non-DirectAPI.
-            if (!IsDirectApi(type.ConnectionType))
+            if (!IsDirectApi(model.ConnectionType))
             {
                 throw new NotSupportedException(
                     "The Gemini CLI transport has been removed (AP-229). Use the 'antigravity' provider for a local " +
@@ -155,17 +155,17 @@ public class ChatClientFactory : IChatClientFactory
                 Timeout = 600_000,
                 ApiVersion = "v1beta",
             };
-            if (!string.IsNullOrWhiteSpace(type.Endpoint))
+            if (!string.IsNullOrWhiteSpace(model.Endpoint))
             {
-                httpOptions.BaseUrl = type.Endpoint;
+                httpOptions.BaseUrl = model.Endpoint;
             }
 
             var sdkClient = new Google.GenAI.Client(apiKey: resolvedApiKey, httpOptions: httpOptions);
             var generator = new GeminiSdkContentGenerator(sdkClient);
-            return new GeminiChatClient(generator, type.ModelId);
+            return new GeminiChatClient(generator, model.ModelId);
         }
 
-        if (type.UsesCliTransport)
+        if (model.UsesCliTransport)
         {
             var cliLogger = _serviceProvider.GetRequiredService<ILogger<CliChatClient>>();
             var executorConfig = _serviceProvider.GetService<ExecutorConfig>();
@@ -174,10 +174,10 @@ public class ChatClientFactory : IChatClientFactory
             var localFileWriter = _serviceProvider.GetService<ILocalFileWriter>();
             // ATM-T-21: the CLI transport is one generic client; the provider adapter (resolved by
             // capability) owns subprocess arguments, stream parsing, and failure handling.
-            return new CliChatClient(type, workingDirectory, cliLogger, SelectAdapter(type), executorConfig, localFileWriter);
+            return new CliChatClient(model, workingDirectory, cliLogger, SelectAdapter(model), executorConfig, localFileWriter);
         }
 
-        throw new NotSupportedException("Unsupported LLM Type: " + type.Provider);
+        throw new NotSupportedException("Unsupported LLM Type: " + model.Provider);
     }
 
     private static bool IsDirectApi(string connectionType) =>

@@ -14,7 +14,7 @@ namespace Calsatix.Nori.Cli.Core;
 /// <see cref="IncidentChatOrchestrator"/> per invariant 10: it reuses only the
 /// per-message seam (<see cref="IChatClientFactory"/>). Each call performs
 /// exactly ONE turn — a single provider round-trip — writes one NDJSON record
-/// carrying a <see cref="ClassificationTurnKind.TurnReply"/> or
+/// carrying a <see cref="ClassificationTurnKind.Question"/> or
 /// <see cref="ClassificationTurnKind.Proposal"/> to stdout, and persists the
 /// updated session before returning. The browser re-invokes the CLI once per
 /// transcript message. The understanding view is <b>write-only</b> (invariant 18):

@@ -347,11 +347,11 @@ public static class CoherenceAnalyzer
             }
         }
 
-        var absent = findings
+        var evaluated = findings
             .Where(f => f.NotEvaluatedReason == null && ControlOutcomeResolver.GateStatus(f) == null)
             .ToList();
 
-        var fingerprints = absent
+        var fingerprints = evaluated
             .Select(f => string.IsNullOrWhiteSpace(f.ScopeFingerprint) ? "\0unknown" : f.ScopeFingerprint!)
             .Distinct(StringComparer.Ordinal)
             .ToList();
@@ -365,7 +365,7 @@ public static class CoherenceAnalyzer
                     "determinations. Their conclusions are not directly comparable, and controls from " +
                     "different determinations are not checked against each other for contradictions.",
                 HostValidated: false,
-                Controls: absent.Select(f => f.ControlId).Distinct(StringComparer.OrdinalIgnoreCase)
+                Controls: evaluated.Select(f => f.ControlId).Distinct(StringComparer.OrdinalIgnoreCase)
                     .OrderBy(c => c, StringComparer.OrdinalIgnoreCase).ToList()));
         }
 

@@ -54,7 +54,7 @@ public class DocIndexOrchestrator
 
         _logger.LogExecutorInfo("Starting Document Indexing Run: {RunId} (model {Model}, cli={IsCli}).", runId, modelLabel, isCliTransport);
 
-        // Additional-file scopes are enforced the same way Analyze enforces them (Analysis.md — Iteration 8):
+        // Additional-file scopes are enforced the same way Analyze enforces them:
         // the document-linkage classification draws on the project's active policy catalog, identifiers only.
         var controlsCatalog = await FetchControlsCatalogAsync(ct);
 
@@ -127,7 +127,7 @@ public class DocIndexOrchestrator
                         : workItems;
                     if (items.Count > 0)
                     {
-                        // bounded docindex concurrency (Agent-Index.md — Iteration 13)
+                        // bounded docindex concurrency
                         var parallelOptions = new ParallelOptions
                         {
                             MaxDegreeOfParallelism = _config.DocIndex.Parallelism > 0 ? _config.DocIndex.Parallelism : 5,
@@ -355,7 +355,7 @@ public class DocIndexOrchestrator
             HasExtractableText = extract.HasExtractableText,
             SummaryMode = summaryMode,
             Synopsis = result.Synopsis,
-            // Document-linkage classification (FR-4.17; Analysis.md — Iteration 8): only identifiers the catalog supplied were resolved.
+            // Document-linkage classification (FR-4.17): only identifiers the catalog supplied were resolved.
             SuggestedControls = result.SuggestedControls.ToList(),
             SuggestedAppliesToAll = result.IsGeneralSuggested,
             Model = modelLabel,
@@ -372,7 +372,7 @@ public class DocIndexOrchestrator
             st.SummaryMode = summaryMode;
             st.PromptTokens = result.PromptTokens;
             st.CompletionTokens = result.CompletionTokens;
-            // Cost columns (Usage.md — Iterations 5/6): per-document rollup, plus the run-report total.
+            // Cost columns: per-document rollup, plus the run-report total.
             st.CacheReadTokens = result.CacheReadTokens;
             st.CacheCreationTokens = result.CacheCreationTokens;
             st.CostUsd = result.CostUsd;
@@ -413,8 +413,8 @@ public class DocIndexOrchestrator
     }
 
     /// <summary>
-    /// Enumerate the manifest + project directory exactly like Analyze (Analysis.md — Iteration 7
-    /// additional.json). Each document resolves to <c>DocKey = SHA256("/" + RelativePath)</c> and an
+    /// Enumerate the manifest + project directory exactly like Analyze
+    /// (additional.json). Each document resolves to <c>DocKey = SHA256("/" + RelativePath)</c> and an
     /// <see cref="DocWork"/>; a folder resolves to an indexable <see cref="FolderRef"/> whose member
     /// files are indexed as independent documents, plus the folder's own metadata document (FR-4.15).
     /// </summary>

@@ -35,7 +35,7 @@ public static class FindingTaxonomy
     /// <paramref name="projectRootPath"/> is the reviewed project. Without it nothing can be proven
     /// about the file's existence.
     /// </summary>
-    public static (FindingEvidenceClass Class, bool DeclaredClassRepaired) Classify(
+    public static (FindingEvidenceClass Class, bool DeclaredClassKept) Classify(
         FindingItemDto finding,
         string? projectRootPath,
         FindingEvidenceClass? declared = null)

@@ -4,5 +4,5 @@ namespace Calsatix.Nori.Cli.Core;
 
 public interface IChatClientFactory
 {
-    IChatClient CreateClient(ModelConfig type, string workingDirectory);
+    IChatClient CreateClient(ModelConfig model, string workingDirectory);
 }

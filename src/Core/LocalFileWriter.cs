@@ -113,7 +113,6 @@ public class LocalFileWriter : ILocalFileWriter
     {
         string snapshotFolder = Path.Combine(RunsFolder, runId, "findings");
         Directory.CreateDirectory(snapshotFolder);
-        Directory.CreateDirectory(snapshotFolder);
         string filePath = Path.Combine(snapshotFolder, $"{controlId}.json");
 
         string json = JsonSerializer.Serialize(findingsFile, new JsonSerializerOptions

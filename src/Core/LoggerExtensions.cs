@@ -83,7 +83,7 @@ public static class LoggerExtensions {
             // Attach the flattened chain as an extra field rather than interpolating it into the
             // template, since the provider's text may carry braces of its own.
             object[] properties = [.. args, DescribeException(exception)];
-            logger.LogError(exception, message + " — {ErrorDetail}", [.. properties]);
+            logger.LogError(exception, message + " — {ErrorDetail}", properties);
          } else
             logger.LogError(message, args);
       }

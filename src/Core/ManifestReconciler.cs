@@ -69,13 +69,13 @@ public static class ManifestReconciler
 				"no state can be attributed to it without guessing"));
 		}
 
-		var founded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		var found = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 		foreach (var file in findings)
 		{
 			if (string.IsNullOrWhiteSpace(file.ControlId)) continue;
 			var id = file.ControlId;
-			founded.Add(id);
+			found.Add(id);
 
 			if (index.Collides(id))
 			{
@@ -144,7 +144,7 @@ public static class ManifestReconciler
 
 		foreach (var (id, host) in runState.Controls)
 		{
-			if (string.IsNullOrWhiteSpace(id) || founded.Contains(id) || index.Collides(id)) continue;
+			if (string.IsNullOrWhiteSpace(id) || found.Contains(id) || index.Collides(id)) continue;
 			if (!IsTerminal(host.Status)) continue;
 			// A recorded error where no findings work survived at all has no
 			// evidence file to be missing. One whose findings work started
@@ -301,10 +301,10 @@ public static class ManifestReconciler
 		var actualWarnings = file.Findings.Count(f => f.Severity == "Warning" && ControlOutcomeResolver.IsActive(f));
 		var actualSuppressed = file.Findings.Count(f => !ControlOutcomeResolver.IsActive(f));
 		var problems = new List<string>();
-		if (host.FindingsCount is { } r0 && r0 != actual) problems.Add($"{actual} findings where {r0} were recorded");
-		if (host.FailureCount is { } r1 && r1 != actualFailures) problems.Add($"{actualFailures} failures where {r1} were recorded");
-		if (host.WarningCount is { } r2 && r2 != actualWarnings) problems.Add($"{actualWarnings} warnings where {r2} were recorded");
-		if (host.SuppressedCount is { } r3 && r3 != actualSuppressed) problems.Add($"{actualSuppressed} suppressed where {r3} were recorded");
+		if (host.FindingsCount is { } recordedFindings && recordedFindings != actual) problems.Add($"{actual} findings where {recordedFindings} were recorded");
+		if (host.FailureCount is { } recordedFailures && recordedFailures != actualFailures) problems.Add($"{actualFailures} failures where {recordedFailures} were recorded");
+		if (host.WarningCount is { } recordedWarnings && recordedWarnings != actualWarnings) problems.Add($"{actualWarnings} warnings where {recordedWarnings} were recorded");
+		if (host.SuppressedCount is { } recordedSuppressed && recordedSuppressed != actualSuppressed) problems.Add($"{actualSuppressed} suppressed where {recordedSuppressed} were recorded");
 		if (problems.Count == 0) return;
 
 		into.Add(new ManifestDiscrepancy(id, ManifestDiscrepancyKind.VerdictCounts,

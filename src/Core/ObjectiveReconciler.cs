@@ -58,8 +58,7 @@ public static class ObjectiveReconciler
 
         var byId = results
             .SelectMany(r => (r.Objectives ?? new List<ObjectiveAssessmentDto>())
-                .Where(o => IsFromItsOwnEvaluator(o.ObjectiveId, r.AgentId, assignedTo))
-                .Select(o => o))
+                .Where(o => IsFromItsOwnEvaluator(o.ObjectiveId, r.AgentId, assignedTo)))
             .GroupBy(o => o.ObjectiveId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
                 g => g.Key,
@@ -225,7 +224,7 @@ public static class ObjectiveReconciler
     /// synthesized to fill a gap (the evaluator returned nothing for them) do not count toward it.
     /// With no objectives the rate is 1.
     /// </summary>
-    public static double FormatComplianceRate(IReadOnlyList<ObjectiveAssessmentDto> objectives)
+    public static double ComplianceRate(IReadOnlyList<ObjectiveAssessmentDto> objectives)
         => objectives.Count == 0
             ? 1.0
             : (double)objectives.Count(o => !o.SynthesizedByHost) / objectives.Count;

@@ -15,7 +15,7 @@ namespace Calsatix.Nori.Cli.Core;
 public class Orchestrator
 {
     private readonly ExecutorConfig _config;
-    private readonly INoriApiClient _NoriApiClient;
+    private readonly INoriApiClient _noriApiClient;
     private readonly IChatClientFactory _chatClientFactory;
     private readonly ILocalFileWriter _localFileWriter;
     private readonly ILogger<Orchestrator> _logger;
@@ -45,13 +45,13 @@ public class Orchestrator
 
     public Orchestrator(
         ExecutorConfig config,
-        INoriApiClient NoriApiClient,
+        INoriApiClient noriApiClient,
         IChatClientFactory chatClientFactory,
         ILocalFileWriter localFileWriter,
         ILogger<Orchestrator> logger)
     {
         _config = config;
-        _NoriApiClient = NoriApiClient;
+        _noriApiClient = noriApiClient;
         _chatClientFactory = chatClientFactory;
         _localFileWriter = localFileWriter;
         _logger = logger;
@@ -205,14 +205,14 @@ public class Orchestrator
                 using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 var controlVerdicts = new ConcurrentBag<(string ControlId, ControlVerdict Verdict)>();
 
-                var runTimestamp = prior is not null
+                var startMessage = prior is not null
                     ? $"Resuming RunId: {runState.RunId} in place (resume {runState.ResumeCount + 1}) against Policy: {policyId}"
                     : $"Starting execution of {requestedControlIds.Count} controls for RunId: {runState.RunId} against Policy: {policyId}";
-                _logger.LogExecutorInfo(runTimestamp);
+                _logger.LogExecutorInfo(startMessage);
 
                 var controlsToRun = new List<PolicyControlLightDto>();
 
-                var policyDetails = await _NoriApiClient.PoliciesAsync(_config.Project.PolicyId, linkedCts.Token);
+                var policyDetails = await _noriApiClient.PoliciesAsync(_config.Project.PolicyId, linkedCts.Token);
                 var allControls = policyDetails.Controls ?? new List<PolicyControlLightDto>();
 
                 if (prior is not null)
@@ -373,7 +373,7 @@ public class Orchestrator
 
                     // Narrow to controls whose applicability matches the project's tags.
                     var applicableIds = await ApplicableControlResolver.ResolveApplicableControlIdsAsync(
-                        _NoriApiClient,
+                        _noriApiClient,
                         _config.Project.PolicyId,
                         candidateIds,
                         new HashSet<string>(_config.Project.ApplicabilityTags, StringComparer.Ordinal),
@@ -388,7 +388,7 @@ public class Orchestrator
                     }
                     var applicableCandidateIds = candidateIds.Where(id => applicableIds.Contains(id)).ToList();
 
-                    var systemWikis = await _NoriApiClient.WikiDependenciesAsync(_config.Project.PolicyId, applicableCandidateIds, linkedCts.Token);
+                    var systemWikis = await _noriApiClient.WikiDependenciesAsync(_config.Project.PolicyId, applicableCandidateIds, linkedCts.Token);
 
                     if (systemWikis.Any())
                     {
@@ -610,7 +610,7 @@ public class Orchestrator
                                                 // The reused control's methodology, for the policy snapshot.
                                                 try
                                                 {
-                                                    methodologySink[cid] = await _NoriApiClient.ControlsAsync(_config.Project.PolicyId, control.ControlIdentifier ?? "", token);
+                                                    methodologySink[cid] = await _noriApiClient.ControlsAsync(_config.Project.PolicyId, control.ControlIdentifier ?? "", token);
                                                 }
                                                 catch (Exception methodologyEx)
                                                 {
@@ -815,7 +815,7 @@ public class Orchestrator
                             CompletionTokens = runState.TotalCompletionTokens,
                             IsDebug = _config.Analysis.Debug
                         };
-                        await _NoriApiClient.AnalysisRunsAsync(telemetry, linkedCts.Token);
+                        await _noriApiClient.AnalysisRunsAsync(telemetry, linkedCts.Token);
                         _logger.LogExecutorInfo("Telemetry successfully submitted to CloudApi.");
                     }
                     catch (Exception telemetryEx)
@@ -947,7 +947,7 @@ public class Orchestrator
             {
                 try
                 {
-                    methodology[cid] = await _NoriApiClient.ControlsAsync(_config.Project.PolicyId, cid, ct);
+                    methodology[cid] = await _noriApiClient.ControlsAsync(_config.Project.PolicyId, cid, ct);
                 }
                 catch (Exception ex)
                 {
@@ -1284,17 +1284,17 @@ public class Orchestrator
     {
         // A rollup must not count itself.
         var rollupId = controlId + "-OBJ-" + objectiveId;
-        var OTHERS = (findings ?? Array.Empty<FindingItemDto>())
+        var others = (findings ?? Array.Empty<FindingItemDto>())
             .Where(f => string.Equals(f.ObjectiveId, objectiveId, StringComparison.Ordinal))
             .Where(f => !string.Equals(f.Id, rollupId, StringComparison.Ordinal))
             .ToList();
 
-        if (OTHERS.Count == 0)
+        if (others.Count == 0)
         {
             return advisory ? SeverityWarning : SeverityFailure;
         }
 
-        return OTHERS.Any(f => string.Equals(f.Severity, SeverityFailure, StringComparison.OrdinalIgnoreCase))
+        return others.Any(f => string.Equals(f.Severity, SeverityFailure, StringComparison.OrdinalIgnoreCase))
             ? SeverityFailure
             : SeverityWarning;
     }
@@ -1310,7 +1310,7 @@ public class Orchestrator
         bool alreadyFailing)
     {
         var sb = new StringBuilder();
-        sb.AppendLine("<!-- nori:objective-detail -->");
+        sb.AppendLine(ObjectiveReconciler.DetailMarker);
         sb.AppendLine();
         sb.AppendLine(DescribeObjectiveHeadline(objectives, reason, violated));
         sb.AppendLine();
@@ -1630,7 +1630,7 @@ public class Orchestrator
         }
 
         // 3A. Fetch Task Definition from API server
-        var taskDef = await _NoriApiClient.ControlsAsync(_config.Project.PolicyId, control.ControlIdentifier ?? "", ct);
+        var taskDef = await _noriApiClient.ControlsAsync(_config.Project.PolicyId, control.ControlIdentifier ?? "", ct);
 
         // Recorded before any agent runs, for the policy snapshot.
         methodologySink[cid] = taskDef;
@@ -1983,14 +1983,14 @@ public class Orchestrator
             : objectives.Count(o => o.Scope?.RecordedScopeRelation == RecordedScopeRelation.Disputes);
         if (objectives.Count > 0)
         {
-            var reported = ObjectiveReconciler.FormatComplianceRate(objectives);
+            var complianceRate = ObjectiveReconciler.ComplianceRate(objectives);
             _logger.LogExecutorInfo(
                 "  -> Objective contract for {ControlId} on {Provider}: {Reported}/{Assigned} reported ({Rate:P0}).",
                 control.ControlIdentifier ?? UnknownValue,
                 analysisModelConfig.Provider,
                 objectives.Count(o => !o.SynthesizedByHost),
                 objectives.Count,
-                reported);
+                complianceRate);
             ApplyObjectiveOutcome(
                 verdict,
                 objectives,

@@ -10,10 +10,10 @@ public static class PolicySupervisorAgent
 {
     /// <summary>
     /// Aggregates a list of named verdicts into <see cref="RunSummaryJsonType"/>.
-    /// The verdicts are tuples of (PolicyName, Verdict).
+    /// The verdicts are tuples of (ControlId, Verdict).
     /// </summary>
     public static Task<RunSummaryJsonType> AggregateAsync(
-        List<(string PolicyName, ControlVerdict Verdict)> verdicts)
+        List<(string ControlId, ControlVerdict Verdict)> verdicts)
     {
         if (verdicts is not { Count: > 0 })
             return Task.FromResult(new RunSummaryJsonType());
@@ -39,7 +39,7 @@ public static class PolicySupervisorAgent
 
         var failingControls = unassessed
             .Where(v => v.Verdict.FailureCount > 0)
-            .Select(v => v.PolicyName)
+            .Select(v => v.ControlId)
             .ToList();
 
         var runLog = new List<string>();
@@ -59,7 +59,7 @@ public static class PolicySupervisorAgent
         if (insufficientEvidenceCount > 0)
             runLog.Add(
                 $"{insufficientEvidenceCount} control(s) could not be assessed — required evidence missing: " +
-                string.Join(", ", verdicts.Where(v => v.Verdict.GateOutcome == ControlGateOutcome.InsufficientEvidence).Select(v => v.PolicyName)) + ".");
+                string.Join(", ", verdicts.Where(v => v.Verdict.GateOutcome == ControlGateOutcome.InsufficientEvidence).Select(v => v.ControlId)) + ".");
 
         return Task.FromResult(new RunSummaryJsonType
         {

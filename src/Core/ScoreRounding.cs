@@ -11,7 +11,7 @@ public static class ScoreRounding
   /// <summary>
   /// The mean, rounded half away from zero—which is what a grader computes when it
   /// reports an average. Banker's rounding would round an exact half such as 77.5
-  /// down to 78's neighbour 78 only when it is even, so 76.5 would become 76.
+  /// to its even neighbour, 78, so 76.5 would become 76.
   /// </summary>
   public static int Round(double mean) =>
       (int)Math.Round(mean, MidpointRounding.AwayFromZero);

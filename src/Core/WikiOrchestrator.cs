@@ -9,20 +9,20 @@ namespace Calsatix.Nori.Cli.Core;
 public class WikiOrchestrator
 {
     private readonly ExecutorConfig _config;
-    private readonly INoriApiClient _NoriApiClient;
+    private readonly INoriApiClient _noriApiClient;
     private readonly IChatClientFactory _chatClientFactory;
     private readonly ILocalFileWriter _localFileWriter;
     private readonly ILogger<WikiOrchestrator> _logger;
 
     public WikiOrchestrator(
         ExecutorConfig config,
-        INoriApiClient NoriApiClient,
+        INoriApiClient noriApiClient,
         IChatClientFactory chatClientFactory,
         ILocalFileWriter localFileWriter,
         ILogger<WikiOrchestrator> logger)
     {
         _config = config;
-        _NoriApiClient = NoriApiClient;
+        _noriApiClient = noriApiClient;
         _chatClientFactory = chatClientFactory;
         _localFileWriter = localFileWriter;
         _logger = logger;
@@ -68,7 +68,7 @@ public class WikiOrchestrator
         {
             try
             {
-                var topics = await _NoriApiClient.WikiTopicsAsync(_config.Project.PolicyId, ct);
+                var topics = await _noriApiClient.WikiTopicsAsync(_config.Project.PolicyId, ct);
                 if (topics != null) allTopics.AddRange(topics);
             }
             catch (Exception ex)
@@ -93,7 +93,7 @@ public class WikiOrchestrator
                 return;
             }
 
-            int _completedTopics = 0;
+            int completedTopics = 0;
 
             LoggerExtensions.LogExecutorProgress(_logger, 5, "Resolved topic metadata. Starting generation...");
 
@@ -247,7 +247,7 @@ public class WikiOrchestrator
                     }
                     finally
                     {
-                        int completed = Interlocked.Increment(ref _completedTopics);
+                        int completed = Interlocked.Increment(ref completedTopics);
                         int progressPct = Math.Min(95, 5 + (completed * 90 / totalTopics));
                         LoggerExtensions.LogExecutorProgress(_logger, progressPct, "Processed Wiki Topic {TopicIdentifier} ({Completed}/{Total})", topic, completed, totalTopics);
                     }
@@ -308,7 +308,7 @@ public class WikiOrchestrator
                         CompletionTokens = runState.TotalCompletionTokens,
                         IsDebug = _config.Analysis.Debug
                     };
-                    await _NoriApiClient.WikiRunsAsync(payload, ct);
+                    await _noriApiClient.WikiRunsAsync(payload, ct);
                     LoggerExtensions.LogExecutorInfo(_logger, "Wiki Telemetry successfully submitted to CloudApi.");
                 }
                 catch (Exception ex)

@@ -141,7 +141,7 @@ namespace Calsatix.Nori.Cli.Models
         /// <summary>
         /// Digest of the source inputs a control saw — source_index.html for
         /// code controls, the rendered PDF bytes otherwise. Written back and
-        /// verified on resume (gap 12). See RunLiveAnalysisOrchestrator.SourceDigestFor.
+        /// verified on resume. See RunLiveAnalysisOrchestrator.SourceDigestFor.
         /// </summary>
         public string SourceDigest { get; set; } = string.Empty;
 

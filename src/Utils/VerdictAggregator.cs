@@ -11,13 +11,11 @@ public static class VerdictAggregator
 
         if (findings != null && findings.Any())
         {
-            var agg = findings
+            verdict.Findings = findings
                 .Where(f => f.Phase is "Evaluate" or "Analyze" or "Scan")
                 .Where(f => f.Findings != null)
                 .SelectMany(f => f.Findings!)
                 .ToList();
-
-            verdict.Findings = agg;
 
             if (feedback != null && verdict.Findings.Any())
             {
@@ -32,18 +30,18 @@ public static class VerdictAggregator
                 }
             }
 
-            var dict = new Dictionary<string, int>();
+            var idCounts = new Dictionary<string, int>();
             foreach (var item in verdict.Findings)
             {
                 var baseId = item.Id ?? "UNKNOWN-1";
-                if (dict.ContainsKey(baseId))
+                if (idCounts.ContainsKey(baseId))
                 {
-                    dict[baseId]++;
-                    item.Id = $"{baseId}_{dict[baseId]}";
+                    idCounts[baseId]++;
+                    item.Id = $"{baseId}_{idCounts[baseId]}";
                 }
                 else
                 {
-                    dict[baseId] = 1;
+                    idCounts[baseId] = 1;
                     item.Id = baseId;
                 }
             }

@@ -23,7 +23,7 @@ public class DocSummarizerAgent : PhaseAgentBase
     /// <param name="controlsCatalog">
     /// Optional catalog of (ControlId, ControlTitle) pairs for the policy being evaluated. When non-empty the
     /// model is asked for a <c>LINKAGE:</c> line choosing up to 5 relevant ids (or <c>GENERAL</c>); the
-    /// values that parse validate against this set and become <see cref="DocSummaryResult.Linkage"/>.
+    /// values that parse validate against this set and become <see cref="DocSummaryResult.SuggestedControls"/>.
     /// </param>
     /// <param name="timeoutSeconds">Per-document timeout override.</param>
     /// <param name="compressPrompt">Apply WikiCompressor before sending.</param>
@@ -187,8 +187,8 @@ public class DocSummarizerAgent : PhaseAgentBase
         if (result is null)
         {
             // SYNOPSIS missing entirely → first non-"#" non-blank line of the remaining body.
-            var lines2 = cleanedOut.Split('\n');
-            var firstContentLine = lines2.FirstOrDefault(l => !string.IsNullOrWhiteSpace(l) && !l.TrimStart().StartsWith('#'));
+            var bodyLines = cleanedOut.Split('\n');
+            var firstContentLine = bodyLines.FirstOrDefault(l => !string.IsNullOrWhiteSpace(l) && !l.TrimStart().StartsWith('#'));
             result = firstContentLine?.Trim() ?? "";
         }
         return (linkageGeneral, linkage, Truncate(result), cleanedOut);

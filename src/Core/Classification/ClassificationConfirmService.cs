@@ -106,11 +106,11 @@ public class ClassificationConfirmService
                 "The triage session predates this feature and carries no proposal. Run a triage turn first.");
         }
 
-        if (session.SchemaVersion != 1)
+        if (session.SchemaVersion != ClassificationOrchestrator.ClassificationSessionSchemaVersion)
         {
             return Fail(ConfirmClassificationCode.NoUsableSession,
                 $"The triage session declares schema version {session.SchemaVersion}; this build " +
-                $"understands {1}.");
+                $"understands {ClassificationOrchestrator.ClassificationSessionSchemaVersion}.");
         }
 
         if (session.LatestProposal is null)
@@ -269,7 +269,7 @@ public class ClassificationConfirmService
         // 6. Re-resolve now. The triage resolved the same proposal already; doing
         //    it again here means the tags written below are computed at the
         //    moment of confirmation, not copied out of the session.
-        var proposedTags = (proposal.Triggers ?? [])
+        var proposedTriggers = (proposal.Triggers ?? [])
             .Where(t => !string.IsNullOrWhiteSpace(t))
             .Select(t => t.Trim())
             .Distinct(StringComparer.Ordinal)
@@ -278,7 +278,7 @@ public class ClassificationConfirmService
         List<string> resolvedTags;
         try
         {
-            resolvedTags = definition.ResolveTags(outcomes, roles, proposedTags)
+            resolvedTags = definition.ResolveTags(outcomes, roles, proposedTriggers)
                 .OrderBy(t => t, StringComparer.Ordinal)
                 .ToList();
         }
@@ -402,7 +402,7 @@ public class ClassificationConfirmService
 
         return new ClassificationRecord
         {
-            SchemaVersion = 1,
+            SchemaVersion = ClassificationRecordReader.SupportedSchemaVersion,
             Source = ClassificationSource.Triage,
             PolicyId = policyId,
             RecordedUtc = _clock().UtcDateTime.ToString("O"),

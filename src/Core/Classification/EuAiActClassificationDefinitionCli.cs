@@ -132,11 +132,11 @@ public sealed class EuAiActClassificationDefinitionCli : ICliClassificationDefin
             // A trigger alone never mints a tag — it is paired with the role that owes the disclosure.
             var provider = roles.HasFlag(CliOperatorRole.Provider);
             var deployer = roles.HasFlag(CliOperatorRole.Deployer);
-            var role = !provider && !deployer; // unspecified ⇒ grant both trigger tags, like high-risk
+            var noRole = !provider && !deployer; // unspecified ⇒ grant both trigger tags, like high-risk
 
-            if (facts.Contains(TriggerSyntheticContent) && (provider || role)) tags.Add(TagProviderSynthetic);
-            if (facts.Contains(TriggerEmotionOrBiometric) && (deployer || role)) tags.Add(TagDeployerBiometric);
-            if (facts.Contains(TriggerDeepfakeOrPublicInterestText) && (deployer || role)) tags.Add(TagDeployerDeepfake);
+            if (facts.Contains(TriggerSyntheticContent) && (provider || noRole)) tags.Add(TagProviderSynthetic);
+            if (facts.Contains(TriggerEmotionOrBiometric) && (deployer || noRole)) tags.Add(TagDeployerBiometric);
+            if (facts.Contains(TriggerDeepfakeOrPublicInterestText) && (deployer || noRole)) tags.Add(TagDeployerDeepfake);
         }
 
         if (outcomes.HasFlag(CliRiskOutcome.GpaiModel) || outcomes.HasFlag(CliRiskOutcome.GpaiSystemicRisk))

@@ -48,7 +48,7 @@ public interface ICliClassificationDefinition
     /// </summary>
     bool IsProducibleTagSet(IReadOnlyCollection<string> tags)
     {
-        var axis = Canonicalize(tags);
+        var wanted = Canonicalize(tags);
 
         // Every outcome, role and trigger-fact combination is enumerated.
         foreach (var outcomeSubset in Subsets(Enum.GetValues<CliRiskOutcome>()))
@@ -58,7 +58,7 @@ public interface ICliClassificationDefinition
             var o = outcomeSubset.Aggregate(CliRiskOutcome.None, (acc, x) => acc | x);
             var r = roleSubset.Aggregate(CliOperatorRole.None, (acc, x) => acc | x);
 
-            if (Canonicalize(ResolveTags(o, r, factSubset)) == axis) return true;
+            if (Canonicalize(ResolveTags(o, r, factSubset)) == wanted) return true;
         }
 
         return false;

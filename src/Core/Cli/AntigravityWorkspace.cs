@@ -195,8 +195,8 @@ namespace Calsatix.Nori.Cli.Core.Cli
                 ? AntigravityReadOnlyAgent.BuildProbeAgentName(agentGuid)
                 : AntigravityReadOnlyAgent.BuildAgentName(agentGuid);
             var hooksJson = Path.Combine(agents, "hooks.json");
-            var config = Path.Combine(agents, "nori-hook.json");
-            var log = Path.Combine(agents, "nori-hook-log.jsonl");
+            var config = Path.Combine(agents, AntigravityReadOnlyHook.ConfigFileName);
+            var log = Path.Combine(agents, AntigravityReadOnlyHook.LogFileName);
             try
             {
                 if (OperatingSystem.IsWindows())
@@ -219,7 +219,7 @@ namespace Calsatix.Nori.Cli.Core.Cli
                 var hookEnvironment = AntigravityReadOnlyHook.BuildEnvironmentValue(launcher, config, onWindows);
                 var environment = new Dictionary<string, string>
                 {
-                    ["NORI_ANTIGRAVITY_HOOK"] = hookEnvironment,
+                    [AntigravityReadOnlyHook.EnvironmentVariable] = hookEnvironment,
                 };
                 if (UsesPrivateHome)
                 {

@@ -387,10 +387,10 @@ public sealed class CodexCliAdapter : ICliProviderAdapter
             return null;
         }
 
-        if (el.TryGetProperty("cost_usd", out var camel) && camel.ValueKind == JsonValueKind.Number)
-            return camel.GetDouble();
-        if (el.TryGetProperty("total_cost_usd", out var snake) && snake.ValueKind == JsonValueKind.Number)
-            return snake.GetDouble();
+        if (el.TryGetProperty("cost_usd", out var cost) && cost.ValueKind == JsonValueKind.Number)
+            return cost.GetDouble();
+        if (el.TryGetProperty("total_cost_usd", out var totalCost) && totalCost.ValueKind == JsonValueKind.Number)
+            return totalCost.GetDouble();
         return null;
     }
 

@@ -2,7 +2,7 @@ namespace Calsatix.Nori.Cli.Core;
 
 /// <summary>
 /// A single disagreement between the control manifest -- the source of truth -- and the
-/// per-control YAML files living next to it.
+/// per-control JSON files living next to it.
 /// </summary>
 /// <param name="ControlId">Id as it appears in the manifest's ordered list.</param>
 /// <param name="Kind">What is wrong.</param>

@@ -101,7 +101,7 @@ internal static class SavedRun
 
     private sealed class ModelFactory(IChatClient client) : IChatClientFactory
     {
-        public IChatClient CreateClient(ModelConfig type, string workingDirectory) => client;
+        public IChatClient CreateClient(ModelConfig model, string workingDirectory) => client;
     }
 }
 

@@ -47,7 +47,7 @@ internal static class Program
 
     private static async Task<int> Main(string[] args)
     {
-        if (args.Length > 0 && args[0] == "__antigravity-hook")
+        if (args.Length > 0 && args[0] == Calsatix.Nori.Cli.Core.Cli.AntigravityReadOnlyHook.HookCommandName)
         {
             return Calsatix.Nori.Cli.Core.Cli.AntigravityReadOnlyHook.RunHookProcess(
                 args,

@@ -36,7 +36,7 @@ public static class ControlEvidenceFiles
     private static bool IsFileInsideRoot(string? raw, string projectRootPath)
     {
         if (string.IsNullOrWhiteSpace(raw) || string.IsNullOrWhiteSpace(projectRootPath)) return false;
-        var file = FindingTaxonomy.SplitLocation(raw).Item1;
+        var file = FindingTaxonomy.SplitLocation(raw).File;
         if (string.IsNullOrWhiteSpace(file)) return false;
         if (FindingTaxonomy.PathResolves(file, projectRootPath) != true) return false;
         try
@@ -55,7 +55,7 @@ public static class ControlEvidenceFiles
     private static void Add(SortedSet<string> files, FindingLocationNormalizer normalizer, string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return;
-        var file = FindingTaxonomy.SplitLocation(raw).Item1;
+        var file = FindingTaxonomy.SplitLocation(raw).File;
         if (string.IsNullOrWhiteSpace(file)) return;
         var normalized = normalizer.Normalize(file);
         if (!string.IsNullOrWhiteSpace(normalized))

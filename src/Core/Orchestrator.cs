@@ -802,7 +802,7 @@ public class Orchestrator
                         var telemetry = new AnalysisRunTelemetryDto
                         {
                             RunIdentifier = runId,
-                            ProjectId = _config.Project.ProjectId.ToString() == Guid.Empty.ToString() ? Guid.Empty : _config.Project.ProjectId,
+                            ProjectId = _config.Project.ProjectId,
                             Status = incomplete ? RunStatus.Failed : RunStatus.Completed,
                             StartedAt = runState.Timestamp,
                             CompletedAt = DateTimeOffset.UtcNow,

@@ -18,7 +18,7 @@ public static class PolicySupervisorAgent
         if (verdicts is not { Count: > 0 })
             return Task.FromResult(new RunSummaryJsonType());
 
-        var unassessed = verdicts
+        var assessed = verdicts
             .Where(v => v.Verdict.GateOutcome is null
                         && (v.Verdict.ScopeDisputeCount == 0 || v.Verdict.FailureCount > 0))
             .ToList();
@@ -28,16 +28,16 @@ public static class PolicySupervisorAgent
                         && v.Verdict.FailureCount == 0)
             .ToList();
 
-        int? overallScore = unassessed.Count == 0
+        int? overallScore = assessed.Count == 0
             ? null // every control was disputed or declined: no figure exists
-            : ScoreRounding.Round(unassessed.Average(v => v.Verdict.Score));
+            : ScoreRounding.Round(assessed.Average(v => v.Verdict.Score));
 
         // Gate-derived outcomes are reported as counts with a meaning, not as
         // synthetic passes or failures.
         var notApplicableCount = verdicts.Count(v => v.Verdict.GateOutcome == ControlGateOutcome.NotApplicable);
         var insufficientEvidenceCount = verdicts.Count(v => v.Verdict.GateOutcome == ControlGateOutcome.InsufficientEvidence);
 
-        var failingControls = unassessed
+        var failingControls = assessed
             .Where(v => v.Verdict.FailureCount > 0)
             .Select(v => v.ControlId)
             .ToList();
@@ -47,7 +47,7 @@ public static class PolicySupervisorAgent
         if (failingControls.Any())
             runLog.Add("The following controls failed compliance checks: " +
                        string.Join(", ", failingControls));
-        else if (unassessed.Any())
+        else if (assessed.Any())
             runLog.Add("All assessed controls passed successfully.");
 
         if (disputed.Any())

@@ -265,7 +265,7 @@ public sealed class RunCoverage
             f.IntegrityHold == null
             && IsExecutionFailure(f, runState));
 
-        var averages = evaluated.Select(f => f.Score).ToList();
+        var scores = evaluated.Select(f => f.Score).ToList();
 
         return new RunCoverage
         {
@@ -295,9 +295,9 @@ public sealed class RunCoverage
             IntegrityHeldCount = integrityHoldCount,
             ScopeDisputingControlCount = findings.Count(ControlOutcomeResolver.IsScopeDisputed),
             ScopeDisputingObjectiveCount = findings.Sum(ControlOutcomeResolver.ScopeDisputeCount),
-            AverageScore = averages.Count == 0
+            AverageScore = scores.Count == 0
                 ? null
-                : ScoreRounding.Round(averages.Average()),
+                : ScoreRounding.Round(scores.Average()),
         };
     }
 

@@ -6,7 +6,7 @@ using Calsatix.Nori.Cli.Models;
 namespace Calsatix.Nori.Cli.Core;
 
 /// <summary>
-/// Marks a run directory as owned by the process currently analyzing it (plan §8, S4.1 — the runs/
+/// Marks a run directory as owned by the process currently analyzing it (the runs/
 /// counterpart to the managed installation's activation lease).
 ///
 /// The live set already treats "≥2 run directories with no close event" as a hung retirement

@@ -139,7 +139,7 @@ public class SummaryOrchestrator
       {
         if (ControlOutcomeResolver.GateStatus(f) is null)
         {
-          var failures = f.Findings?.Where(f => f.Severity == "Failure" && ControlOutcomeResolver.IsActive(f)).ToList() ?? [];
+          var failures = f.Findings?.Where(finding => finding.Severity == "Failure" && ControlOutcomeResolver.IsActive(finding)).ToList() ?? [];
           if (failures.Count == 0)
             continue;
 

@@ -298,7 +298,7 @@ public class WikiOrchestrator
                     var payload = new WikiRunTelemetryDto
                     {
                         RunIdentifier = runId,
-                        ProjectId = _config.Project.ProjectId.ToString() == Guid.Empty.ToString() ? Guid.Empty : _config.Project.ProjectId,
+                        ProjectId = _config.Project.ProjectId,
                         Status = stillFailedTopics.Count == 0 ? RunStatus.Completed : RunStatus.Failed,
                         StartedAt = runStart,
                         CompletedAt = DateTimeOffset.UtcNow,

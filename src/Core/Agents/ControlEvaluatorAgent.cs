@@ -177,10 +177,9 @@ SEVERITY GUIDANCE:
         const string token = "{{WikiContent}}";
         var lastUsage = template.LastIndexOf(token, StringComparison.Ordinal);
         if (lastUsage < 0) return template;
-        var injected = template.Substring(0, lastUsage)
+        return template.Substring(0, lastUsage)
                                 .Replace(token, "the **Domain Wiki Content** section provided below")
                         + wikiText
                         + template.Substring(lastUsage + token.Length);
-        return injected;
     }
 }

@@ -159,8 +159,8 @@ public sealed class AntigravityCliAdapter(Func<string?>? home) : ICliProviderAda
         {
             Usage = new UsageDetails
             {
-                InputTokenCount = (int)(reported ? stream.InputTokens : estPrompt),
-                OutputTokenCount = (int)(reported ? stream.OutputTokens : estCompletion),
+                InputTokenCount = reported ? stream.InputTokens : estPrompt,
+                OutputTokenCount = reported ? stream.OutputTokens : estCompletion,
             },
             AdditionalProperties = new AdditionalPropertiesDictionary
             {

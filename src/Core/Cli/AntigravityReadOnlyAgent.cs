@@ -85,7 +85,7 @@ public static class AntigravityReadOnlyAgent
     /// </summary>
     public sealed record ToolStepError(string Tool, string Message);
 
-    /// <summary>Outcome of parsing one Antigravity nori turn from its <c>--output-format json</c> stream.</summary>
+    /// <summary>Outcome of parsing one Antigravity nori turn from its <c>--output-format stream-json</c> stream.</summary>
     public sealed record StreamResult(
         string? Status,
         string ResponseText,

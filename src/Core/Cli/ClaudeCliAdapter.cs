@@ -113,7 +113,7 @@ public sealed class ClaudeCliAdapter : ICliProviderAdapter
 
                 return new ChatResponse(new ChatMessage(ChatRole.Assistant, resultText.Trim()))
                 {
-                    Usage = new UsageDetails { InputTokenCount = (int)promptTokens, OutputTokenCount = (int)completionTokens },
+                    Usage = new UsageDetails { InputTokenCount = promptTokens, OutputTokenCount = completionTokens },
                     AdditionalProperties = new AdditionalPropertiesDictionary
                     {
                         ["cache_read_input_tokens"] = cacheReadTokens,
@@ -139,7 +139,7 @@ public sealed class ClaudeCliAdapter : ICliProviderAdapter
 
         return new ChatResponse(new ChatMessage(ChatRole.Assistant, rawStdout.Trim()))
         {
-            Usage = new UsageDetails { InputTokenCount = (int)approxPrompt, OutputTokenCount = (int)approxCompletion },
+            Usage = new UsageDetails { InputTokenCount = approxPrompt, OutputTokenCount = approxCompletion },
             AdditionalProperties = new AdditionalPropertiesDictionary
             {
                 ["estimated_prompt_tokens"] = approxPrompt,

@@ -313,7 +313,7 @@ public sealed class CodexCliAdapter : ICliProviderAdapter
 
         var response = new ChatResponse(new ChatMessage(ChatRole.Assistant, finalText))
         {
-            Usage = new UsageDetails { InputTokenCount = (int)(realInput ?? estPrompt), OutputTokenCount = (int)(realOutput ?? estCompletion) }
+            Usage = new UsageDetails { InputTokenCount = realInput ?? estPrompt, OutputTokenCount = realOutput ?? estCompletion }
         };
         response.AdditionalProperties = new AdditionalPropertiesDictionary
         {

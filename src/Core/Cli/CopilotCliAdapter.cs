@@ -201,7 +201,7 @@ public sealed class CopilotCliAdapter : ICliProviderAdapter
         long estCompletion = outputTokens is null ? TokenEstimator.Count(text) : 0;
         return new ChatResponse(new ChatMessage(ChatRole.Assistant, text))
         {
-            Usage = new UsageDetails { InputTokenCount = (int)estPrompt, OutputTokenCount = (int)(outputTokens ?? estCompletion) },
+            Usage = new UsageDetails { InputTokenCount = estPrompt, OutputTokenCount = outputTokens ?? estCompletion },
             AdditionalProperties = new AdditionalPropertiesDictionary
             {
                 ["estimated_prompt_tokens"] = estPrompt,

@@ -158,7 +158,7 @@ public sealed class CursorCliAdapter : ICliProviderAdapter
         long estCompletion = output is null ? TokenEstimator.Count(text) : 0;
         return new ChatResponse(new ChatMessage(ChatRole.Assistant, text))
         {
-            Usage = new UsageDetails { InputTokenCount = (int)(input ?? estPrompt), OutputTokenCount = (int)(output ?? estCompletion) },
+            Usage = new UsageDetails { InputTokenCount = input ?? estPrompt, OutputTokenCount = output ?? estCompletion },
             AdditionalProperties = new AdditionalPropertiesDictionary
             {
                 ["estimated_prompt_tokens"] = estPrompt,

@@ -125,6 +125,7 @@ public class DocIndexOrchestrator
                     var items = isResumePass
                         ? workItems.Where(w => runState.Documents.TryGetValue(w.DocKey, out var d) && d.Status == DocStatus.Failed).ToList()
                         : workItems;
+                    if (isResumePass) Interlocked.Exchange(ref completed, total - items.Count);
                     if (items.Count > 0)
                     {
                         // bounded docindex concurrency

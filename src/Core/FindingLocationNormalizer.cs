@@ -21,7 +21,7 @@ public sealed class FindingLocationNormalizer
 
     // A path that starts with a Windows drive, a UNC path, or a POSIX root.
     private static readonly Regex AbsolutePathRegex = new Regex(
-        @"^([A-Za-z]:|\\|/)", RegexOptions.Compiled, TimeSpan.FromSeconds(2));
+        @"^([A-Za-z]:|\\{1,2}|/)", RegexOptions.Compiled, TimeSpan.FromSeconds(2));
 
     // A trailing line or line-range annotation, e.g. "Foo.cs:27", "Foo.cs:12-19".
     private static readonly Regex TrailingLineRegex = new Regex(

@@ -76,7 +76,7 @@ public sealed class GeminiChatClient : IChatClient
 
         long totalInput = 0, totalOutput = 0, totalCached = 0, totalThoughts = 0;
         int  numTurns   = 0;
-        string finalText = "";
+        string? finalText = null;
 
         for (int iteration = 0; iteration < MaxToolIterations; iteration++)
         {
@@ -147,6 +147,9 @@ public sealed class GeminiChatClient : IChatClient
 
             contents.Add(new Content { Role = "user", Parts = responseParts });
         }
+
+        if (finalText is null)
+            throw new InvalidOperationException($"Gemini still requested tool calls after {MaxToolIterations} turns and gave no answer.");
 
         return new ChatResponse(new ChatMessage(ChatRole.Assistant, finalText))
         {

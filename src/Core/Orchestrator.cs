@@ -512,6 +512,7 @@ public class Orchestrator
                                 .Where(c => runState.Controls.TryGetValue(c.ControlIdentifier ?? "", out var st)
                                     && st.Status == AnalysisControlStatus.Error)
                                 .ToList();
+                        if (isResumePass) Interlocked.Exchange(ref completedControls, totalControls - todo.Count);
 
                         await Parallel.ForEachAsync(
                             todo,

@@ -86,7 +86,7 @@ public static class SourceTreeDigest
         // The tree itself is not excluded: a data directory that is the root
         // must not stop the root being digested at all.
         if (IsStrictlyUnder(fullData, fullRoot))
-          excludedData = fullData;
+          excludedData = Path.TrimEndingDirectorySeparator(fullData);
       }
 
       if (!Collect(new DirectoryInfo(fullRoot), fullRoot, entries, excludedData))

@@ -57,6 +57,9 @@ public static partial class WikiCompressor
                 continue;
             }
 
+            // Front matter only opens the page: past its first line of content, "---" is a rule.
+            if (!string.IsNullOrWhiteSpace(line)) firstFrontMatterDone = true;
+
             // Code fences (triple backticks) — preserve verbatim, including opening/closing.
             if (line.TrimStart().StartsWith("```"))
             {

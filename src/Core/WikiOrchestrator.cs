@@ -112,6 +112,7 @@ public class WikiOrchestrator
             {
                 Interlocked.Exchange(ref limitSeen, 0);
                 var effectiveSkip = _config.Wiki.SkipExisting;
+                if (isResumePass) Interlocked.Exchange(ref completedTopics, topicIdentifiers.Count(t => !(runState.Topics.TryGetValue(t, out var st) && st.Status == WikiTopicStatus.Failed)));
                 await Parallel.ForEachAsync(
                     isResumePass ? topicIdentifiers.Where(t => runState.Topics.TryGetValue(t, out var st) && st.Status == WikiTopicStatus.Failed).ToList() : topicIdentifiers,
                     parallelOptions,
@@ -302,7 +303,7 @@ public class WikiOrchestrator
                         Status = stillFailedTopics.Count == 0 ? RunStatus.Completed : RunStatus.Failed,
                         StartedAt = runStart,
                         CompletedAt = DateTimeOffset.UtcNow,
-                        TopicsBuilt = topicIdentifiers.Count,
+                        TopicsBuilt = topicIdentifiers.Count - stillFailedTopics.Count,
                         TotalExecutionTimeS = totalSeconds,
                         PromptTokens = runState.TotalPromptTokens,
                         CompletionTokens = runState.TotalCompletionTokens,

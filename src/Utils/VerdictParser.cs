@@ -70,7 +70,7 @@ public static class VerdictParser
     internal static string? ExtractJsonObject(string raw)
     {
         var text = raw;
-        var fence = text.IndexOf("```", StringComparison.Ordinal);
+        var fence = text.IndexOf("```json", StringComparison.OrdinalIgnoreCase);
         if (fence >= 0)
         {
             var bodyStart = text.IndexOf('\n', fence);

@@ -86,6 +86,8 @@ public class ClassificationTests
         var record = ClassificationRecordReader.Read(Path.Combine(dir, "config.json"));
         Assert.True(record.IsRecorded, record.Reason);
         Assert.False(ClassificationScopeValidator.Validate(Guid.Parse(StandIn.SamplePolicyId), tags, record).Blocks);
+        // Without a record, one tag spelling the producible set run together is not that set.
+        Assert.True(ClassificationScopeValidator.Validate(Guid.Parse(StandIn.SamplePolicyId), [string.Concat(tags)], null).Blocks);
     }
 
     [Fact]

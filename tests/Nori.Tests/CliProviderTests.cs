@@ -231,6 +231,9 @@ public class CliProviderTests
             "{\"event\":\"result\",\"result\":{\"status\":\"ERROR\",\"response\":\"boom\"}}", "", "p", null));
         Assert.Throws<UsageLimitException>(() => AntigravityCliAdapter.BuildAgyResponse("antigravity",
             "{\"event\":\"result\",\"result\":{\"status\":\"ERROR\"}}", "Resource exhausted: quota exceeded", "p", null));
+        // An answer that ends without a result event is no usage limit for mentioning one.
+        Assert.Throws<InvalidOperationException>(() => AntigravityCliAdapter.BuildAgyResponse("antigravity",
+            stream.Split('\n')[2].Replace("Refused.", "The handler returns 429 on a rate limit."), "", "p", null));
     }
 
     [Theory]

@@ -16,7 +16,7 @@ public class RunTests
         "\"objectives\":[{\"objectiveId\":\"GOV01-O1\",\"verdict\":\"Satisfied\",\"rationale\":\"Documented.\",\"evidence\":[{\"path\":\"README.md\"}]}," +
         "{\"objectiveId\":\"GOV01-O2\",\"verdict\":\"Satisfied\",\"rationale\":\"Mentioned.\",\"evidence\":[{\"path\":\"README.md\"}]}]}";
 
-    private const string Trn01Reply = "```json\n{\"findings\":[{\"id\":\"TRN01-1\",\"title\":\"No AI disclosure\",\"description\":\"The chat shows none.\",\"severity\":\"Failure\",\"location\":\"src/chat.js:1\",\"objectiveId\":\"TRN01-O1\"}]," +
+    private const string Trn01Reply = "Checked with:\n```sh\ngrep -n disclosure src/chat.js\n```\n```json\n{\"findings\":[{\"id\":\"TRN01-1\",\"title\":\"No AI disclosure\",\"description\":\"The chat shows none.\",\"severity\":\"Failure\",\"location\":\"src/chat.js:1\",\"objectiveId\":\"TRN01-O1\"}]," +
         "\"objectives\":[{\"objectiveId\":\"TRN01-O1\",\"verdict\":\"Violated\",\"rationale\":\"No disclosure.\",\"evidence\":[{\"path\":\"src/chat.js\"}]}," +
         "{\"objectiveId\":\"TRN01-O2\",\"verdict\":\"Satisfied\",\"rationale\":\"Text only.\",\"evidence\":[{\"path\":\"src/chat.js\"}]}]}\n```";
 

@@ -30,6 +30,15 @@ public class SourceDigestTests
         Assert.Equal(0, second.ExitCode);
         Assert.NotEqual(digest, NoriProcess.Envelope(second.Stdout).GetProperty("digest").GetString());
         Assert.True(File.Exists(Path.Combine(dir, "run.log")));
+
+        // A data directory deeper in the tree, configured with a trailing separator, is left out too.
+        var state = Path.Combine(root, "lib", "state") + Path.DirectorySeparatorChar;
+        Directory.CreateDirectory(state);
+        File.WriteAllText(Path.Combine(state, "run.json"), "{}");
+        File.WriteAllText(Path.Combine(dir, "config.json"),
+            "{\"project\":{\"rootDirectory\":\"" + root.Replace("\\", "\\\\") + "\",\"dataDirectory\":\"" + state.Replace("\\", "\\\\") + "\"}}");
+        var third = await NoriProcess.RunAsync(dir, ["exec", "--scope-json", "{\"Type\":\"SourceDigest\"}"]);
+        Assert.Equal(2, NoriProcess.Envelope(third.Stdout).GetProperty("fileCount").GetInt32());
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Calsatix.Nori.Cli.Core;
 
 namespace Calsatix.Nori.Tests;
 
@@ -164,6 +165,15 @@ public class WikiIndexTests
         Assert.Equal("Failed", topics.GetProperty("user-interface").GetProperty("Status").GetString());
         Assert.Equal("Failed", run.GetProperty("Status").GetString());
         Assert.Contains("1 of 3 topic(s) failed", run.GetProperty("ErrorMessage").GetString());
+        var telemetry = JsonDocument.Parse(File.ReadAllLines(Path.Combine(p.Dir, "telemetry.jsonl")).Single()).RootElement;
+        Assert.Equal(2, telemetry.GetProperty("body").GetProperty("topicsBuilt").GetInt32());
         Assert.Equal(0, result.ExitCode);
+    }
+
+    [Fact]
+    public void Compression_reads_a_rule_below_the_top_of_a_page_as_a_rule_not_front_matter()
+    {
+        var compressed = WikiCompressor.Compress("# Logging\n\nLogs are kept in order to audit.\n\n---\n\nLogs rotate in order to save space.\n");
+        Assert.Contains("Logs rotate to save space.", compressed);
     }
 }

@@ -67,7 +67,7 @@ public interface ICliClassificationDefinition
     private static string Canonicalize(IEnumerable<string> tags) =>
         // EXACT CASE: nothing reads tags case-insensitively against their emission.
         string.Join(
-            "",
+            "\n",
             tags
                 .Where(t => !string.IsNullOrWhiteSpace(t))
                 .Select(t => t.Trim())

@@ -135,7 +135,7 @@ public sealed class AntigravityCliAdapter(Func<string?>? home) : ICliProviderAda
         if (stream.Status is null || stream.Status.Contains("error", StringComparison.OrdinalIgnoreCase)
             || stream.Status.Contains("fail", StringComparison.OrdinalIgnoreCase))
         {
-            if (CliFailureDetector.IsUsageLimitFailure(true, stdout, stderr))
+            if (CliFailureDetector.IsUsageLimitFailure(true, stream.Status is null ? null : stream.ResponseText, stderr))
                 throw new UsageLimitException($"{provider} usage limit reached (subscription or API rate limit).");
             throw new InvalidOperationException(stream.Status is null
                 ? $"{provider} CLI produced no result event. {CliFailureDetector.BuildCliFailureMessage(provider, 0, stdout, stderr)}"

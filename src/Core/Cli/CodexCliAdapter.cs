@@ -54,7 +54,7 @@ public sealed class CodexCliAdapter : ICliProviderAdapter
         if (requested.Length > 0 &&
             !requested.Equals(cfg.EffectiveSandbox, StringComparison.OrdinalIgnoreCase))
         {
-            CodexCliAdapterLogs.CodexSandboxUnsupported(logger, requested, cfg.EffectiveSandbox);
+            if (logger is not null) CodexCliAdapterLogs.CodexSandboxUnsupported(logger, requested, cfg.EffectiveSandbox);
         }
 
         return BuildCodexArgs(cfg, model.ModelId, isSandboxProbe);

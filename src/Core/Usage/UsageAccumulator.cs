@@ -66,6 +66,7 @@ public sealed class UsageAccumulator
         if (u.PromptTokens == 0 && u.CompletionTokens == 0
             && u.CacheReadTokens == 0 && u.CacheCreationTokens == 0
             && u.NumTurns == 0 && u.CostUsd == 0
+            && u.EstimatedPromptTokens == 0 && u.EstimatedCompletionTokens == 0
             && !u.CostReported && !u.TurnsReported)
         {
             return;

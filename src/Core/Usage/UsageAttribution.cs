@@ -33,6 +33,7 @@ internal static class UsageAttribution
         if (probe.PromptTokens == 0 && probe.CompletionTokens == 0
             && probe.CacheReadTokens == 0 && probe.CacheCreationTokens == 0
             && probe.NumTurns == 0 && probe.CostUsd == 0
+            && probe.EstimatedPromptTokens == 0 && probe.EstimatedCompletionTokens == 0
             && !probe.CostReported && !probe.TurnsReported)
         {
             return;
@@ -56,7 +57,8 @@ internal static class UsageAttribution
     {
         if (probe.PromptTokens == 0 && probe.CompletionTokens == 0
             && probe.CacheReadTokens == 0 && probe.CacheCreationTokens == 0
-            && probe.CostUsd == 0 && !probe.CostReported)
+            && probe.CostUsd == 0 && !probe.CostReported
+            && probe.EstimatedPromptTokens == 0 && probe.EstimatedCompletionTokens == 0)
         {
             return;
         }
@@ -81,7 +83,8 @@ internal static class UsageAttribution
     {
         if (probe.PromptTokens == 0 && probe.CompletionTokens == 0
             && probe.CacheReadTokens == 0 && probe.CacheCreationTokens == 0
-            && probe.CostUsd == 0 && !probe.CostReported)
+            && probe.CostUsd == 0 && !probe.CostReported
+            && probe.EstimatedPromptTokens == 0 && probe.EstimatedCompletionTokens == 0)
         {
             return;
         }

@@ -112,9 +112,10 @@ public class WikiOrchestrator
             {
                 Interlocked.Exchange(ref limitSeen, 0);
                 var effectiveSkip = _config.Wiki.SkipExisting;
-                if (isResumePass) Interlocked.Exchange(ref completedTopics, topicIdentifiers.Count(t => !(runState.Topics.TryGetValue(t, out var st) && st.Status == WikiTopicStatus.Failed)));
+                var topics = isResumePass ? topicIdentifiers.Where(t => runState.Topics.TryGetValue(t, out var st) && st.Status == WikiTopicStatus.Failed).ToList() : topicIdentifiers;
+                if (isResumePass) Interlocked.Exchange(ref completedTopics, totalTopics - topics.Count);
                 await Parallel.ForEachAsync(
-                    isResumePass ? topicIdentifiers.Where(t => runState.Topics.TryGetValue(t, out var st) && st.Status == WikiTopicStatus.Failed).ToList() : topicIdentifiers,
+                    topics,
                     parallelOptions,
                     async (topic, token) =>
                 {
